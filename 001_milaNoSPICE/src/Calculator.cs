@@ -616,7 +616,7 @@ namespace milaNo.SPICE
             public static string TestMKL()
             {
                 MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.HintPath = @"C:\Program Files (x86)\IntelSWTools\compilers_and_libraries_2018\windows\redist\intel64_win\mkl\";
-                MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.UseNativeMKL(MathNet.Numerics.Providers.Common.Mkl.MklConsistency.Auto, MathNet.Numerics.Providers.Common.Mkl.MklPrecision.Double, MathNet.Numerics.Providers.Common.Mkl.MklAccuracy.High);
+                MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.TryUseNativeMKL(MathNet.Numerics.Providers.Common.Mkl.MklConsistency.Auto, MathNet.Numerics.Providers.Common.Mkl.MklPrecision.Double, MathNet.Numerics.Providers.Common.Mkl.MklAccuracy.High);
                 return MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.Provider.ToString();
             }
 
@@ -625,8 +625,8 @@ namespace milaNo.SPICE
 
             /// <summary>
             /// Order matters. Arrays sizes the blocks, Fill_A needs them, and Fill_XZ then builds
-            /// the right-hand side. The native MKL provider is selected before the dense Math.NET
-            /// matrix and vector are built.
+            /// the right-hand side. The native MKL provider is selected, where it is installed, before
+            /// the dense Math.NET matrix and vector are built; the managed provider is used otherwise.
             /// </summary>
             public void PrepareSolver()
             {
@@ -634,7 +634,7 @@ namespace milaNo.SPICE
                 Fill_A();
                 Fill_XZ();
                 MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.HintPath = @"C:\Program Files (x86)\IntelSWTools\compilers_and_libraries_2018\windows\redist\intel64_win\mkl\";
-                MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.UseNativeMKL(MathNet.Numerics.Providers.Common.Mkl.MklConsistency.Auto, MathNet.Numerics.Providers.Common.Mkl.MklPrecision.Double, MathNet.Numerics.Providers.Common.Mkl.MklAccuracy.High);
+                MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.TryUseNativeMKL(MathNet.Numerics.Providers.Common.Mkl.MklConsistency.Auto, MathNet.Numerics.Providers.Common.Mkl.MklPrecision.Double, MathNet.Numerics.Providers.Common.Mkl.MklAccuracy.High);
                 this.Log_Calc += MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.Provider.ToString() + "\r\n";
                 BM = MathNet.Numerics.LinearAlgebra.Vector<System.Numerics.Complex>.Build.Dense(numNode + VSource.Length + OSource.Length);
                 for (int i = 0; i < numNode + VSource.Length + OSource.Length; i++)

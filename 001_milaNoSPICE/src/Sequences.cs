@@ -4,6 +4,15 @@ namespace milaNo.SPICE
 {
     public static class Sequences
     {
+        /// <summary>
+        /// The optimiser's grid: the same numbers as Optimizer.OptimizeParams' F_Start, F_Stop and F_Points.
+        /// </summary>
+        public static double[] FreqCalc = Array.ConvertAll(Log(20, 20000, 100), f => (double)f);
+
+        /// <summary>
+        /// The finer grid that plots are drawn on.
+        /// </summary>
+        public static double[] FreqDisplay = Array.ConvertAll(Log(20, 20000, 300), f => (double)f);
 
         /// <summary>
         /// Returns N+1 log-spaced points including both ends, truncated to int; e.g. 20, 20000, N=3
