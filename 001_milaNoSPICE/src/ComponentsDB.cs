@@ -1,3 +1,4 @@
+using milaNo.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +48,22 @@ namespace milaNo.SPICE
             if (D == 'L') return DBL[R.Next(DBL_L)];
             if (D == 'C') return DBC[R.Next(DBC_L)];
             return 0;
+        }
+
+        /// <summary>
+        /// The DB expression (e.g. "4.7|10") of the entry whose value shows as the same
+        /// FriendlyValue text as value; "" for other letters, ranges or no match.
+        /// </summary>
+        public static string GetExpression(string designator, string value)
+        {
+            string key = designator.FirstOrDefault().ToString();
+            double v;
+            if (!DB.ContainsKey(key) || !double.TryParse(FriendlyValue.Parse(value), out v)) return "";
+
+            double[] values = key == "R" ? DBR : key == "L" ? DBL : DBC;
+            string text = FriendlyValue.Unparse(v, designator);
+            int i = Array.FindIndex(values, a => FriendlyValue.Unparse(a, designator) == text);
+            return i < 0 ? "" : DB[key][i].Expression;
         }
 
         static ComponentsDB()
