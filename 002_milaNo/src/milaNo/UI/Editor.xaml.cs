@@ -374,6 +374,7 @@ namespace milaNo.UI
                 else
                     el.RotationAngle = el.RotationAngle + 90;
 
+                this.DrawNets();
                 e.Handled = true;
             }
         }
@@ -423,9 +424,9 @@ namespace milaNo.UI
         {
             EleComponent el = new EleComponent() { RotationAngle = ((EleComponent)sender).RotationAngle, ComponentType = ((EleComponent)sender).ComponentType };
 
-            // Default table per designator letter: letter;R;V. Lines of 3 or fewer characters (the
-            // blank ones) are dropped.
-            var defs = ("\r\n                    C;10uF;0..200uF\r\n                    R;10;0..50\r\n                    L;2mH;0.1..25mH\r\n                    S;8;8\r\n                    V;1;1\r\n                    G;1;1\r\n                    ".Split("\r\n".ToCharArray())).Select(a => a.Trim(" \r\n\t".ToCharArray())).Where(a => a.Length > 3).Select(a => new { C = a.Split(';')[0], R = a.Split(';')[1], V = a.Split(';')[2] }).ToArray();
+            // Default table per designator letter: letter;V;R (the value, then the range typed in
+            // TXT_R). Lines of 3 or fewer characters (the blank ones) are dropped.
+            var defs = ("\r\n                    C;10uF;0..200uF\r\n                    R;10;0..50\r\n                    L;2mH;0.1..25mH\r\n                    S;8;8\r\n                    V;1;1\r\n                    G;1;1\r\n                    ".Split("\r\n".ToCharArray())).Select(a => a.Trim(" \r\n\t".ToCharArray())).Where(a => a.Length > 3).Select(a => new { C = a.Split(';')[0], R = a.Split(';')[2], V = a.Split(';')[1] }).ToArray();
 
             // Looked up from the template's designator before it is renumbered; First() throws for
             // a letter that is not in the table.
@@ -436,6 +437,7 @@ namespace milaNo.UI
             BindEventsToNewComponent(el);
 
             Canvas.SetTop(el, 20);
+            Canvas.SetLeft(el, Canvas.GetLeft((EleComponent)sender));
 
             this.canvas.Children.Add(el);
         }

@@ -1,4 +1,5 @@
 using milaNo.Tools;
+using milaNo.SPICE;
 using System;
 using System.Linq;
 using System.Windows;
@@ -175,6 +176,13 @@ namespace milaNo.UI
             // follows it.
             isSelected = DragCanvas.GetIsSelected(this);
             base.OnPreviewLostKeyboardFocus(e);
+        }
+        protected override void OnPreviewGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            // The DragCanvas selects a clicked part before focusing it, so the part it selects
+            // lights up here and the one it leaves goes dark above.
+            isSelected = DragCanvas.GetIsSelected(this);
+            base.OnPreviewGotKeyboardFocus(e);
         }
         public override string ToString()
         {
