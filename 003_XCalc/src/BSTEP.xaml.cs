@@ -1,6 +1,7 @@
 #region
 
 using Microsoft.Win32;
+using milaNo.SPICE;
 using milaNo.Tools;
 using milaNo.Tools.Filters;
 using milaNo.UI;

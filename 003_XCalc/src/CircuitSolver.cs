@@ -41,32 +41,32 @@ namespace XCalc
             // Splitting on both '\r' and '\n' yields empty lines between CRLF pairs, which the
             // netlist parser receives as well.
             string[] NL = NetList.Split(("\r\n").ToCharArray());
-            double[] freq = milaNo.Tools.Sequences.FreqCalc;
+            double[] freq = milaNo.SPICE.Sequences.FreqCalc;
 
             var OPT = new milaNo.SPICE.Optimizer();
 
-            milaNo.SPICE.Optimizer.OptimizeType oType = milaNo.SPICE.Optimizer.OptimizeType.Mix;
+            milaNo.SPICE.Optimizer.OptimizeType oType = milaNo.SPICE.Optimizer.OptimizeType.Learn;
 
             if (this.MLearned && (calcType == CalcType.Fast))
-                oType = milaNo.SPICE.Optimizer.OptimizeType.Learned;
+                oType = milaNo.SPICE.Optimizer.OptimizeType.FromData;
 
             if (! this.MLearned &&  calcType == CalcType.Learn)
-                oType = milaNo.SPICE.Optimizer.OptimizeType.Mix;
+                oType = milaNo.SPICE.Optimizer.OptimizeType.Learn;
 
             if (calcType == CalcType.FineTune)
-                oType = milaNo.SPICE.Optimizer.OptimizeType.FineTune;
+                oType = milaNo.SPICE.Optimizer.OptimizeType.Fine;
 
             // Each optimizer thread gets its own solver parsed from the same netlist, so none of
             // them share matrix state.
             int threads = 50;
-            if (oType == milaNo.SPICE.Optimizer.OptimizeType.FineTune) threads = 50;
+            if (oType == milaNo.SPICE.Optimizer.OptimizeType.Fine) threads = 50;
 
             milaNo.SPICE.Calculator.Solver[] Solvers = new milaNo.SPICE.Calculator.Solver[threads];
 
             for (int i = 0; i < threads; i++)
             {
                 Solvers[i] = 
-                    new milaNo.SPICE.Calculator.Solver(NL, milaNo.SPICE.NetListFormat.Ansi);
+                    new milaNo.SPICE.Calculator.Solver(NL, milaNo.SPICE.NetListFormat.PADS);
 
                 // The first element whose designator starts with "S" is taken as the driver and
                 // receives the measured data.
@@ -85,7 +85,7 @@ namespace XCalc
                 TargetResponse, 
                 Solvers, 
                 oType, 
-                milaNo.SPICE.RandomizeType.Sequential,
+                milaNo.SPICE.RandomizeType.RealValues,
                 LearnDB,
                 ReportProgress).Elements)
             {
@@ -106,10 +106,10 @@ namespace XCalc
             Complex[] DriverResponse, 
             Complex[] DriverImpedance)
         {
-            double[] freq = milaNo.Tools.Sequences.FreqDisplay;
+            double[] freq = milaNo.SPICE.Sequences.FreqDisplay;
 
             milaNo.SPICE.Calculator.Solver S2 =
-                    new milaNo.SPICE.Calculator.Solver(NetList.Split(("\r\n").ToCharArray()), milaNo.SPICE.NetListFormat.Ansi);
+                    new milaNo.SPICE.Calculator.Solver(NetList.Split(("\r\n").ToCharArray()), milaNo.SPICE.NetListFormat.PADS);
 
             var SIM2 = S2.Elements.Where(a => a.Designator.StartsWith("S")).First();
 
@@ -124,7 +124,7 @@ namespace XCalc
             var VS = S2.NetList.Where(a => a.Designator.StartsWith("V")).First();
             // Inserts a 0.01 Ω sense resistor in series with the first "V" source, so the current
             // drawn from the source can be read from the voltage across it.
-            S2.ElementInsert(new milaNo.SPICE.Calculator.Element(new ParseElement() { Designator = "R99", Value = "0.01" }), VS, milaNo.SPICE.Calculator.Solver.ElementInsertType.Serial);
+            S2.ElementInsert(new milaNo.SPICE.Calculator.Element(new ParseElement() { Designator = "R99", Value = "0.01" }), VS, milaNo.SPICE.Calculator.Solver.ElementInsertType.Series);
             var R99 = S2.Elements.Where(a => a.Designator.StartsWith("R99")).First();
 
             S2.PrepareSolver();

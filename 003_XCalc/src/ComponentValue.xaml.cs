@@ -13,6 +13,7 @@ namespace XCalc
         public ComponentValue()
         {
             InitializeComponent();
+            StdRange.ItemsSource = Enum.GetValues(typeof(ComponentValueController.ComponentRange));
             this.DataContext = new ComponentValueModel();
         }
 

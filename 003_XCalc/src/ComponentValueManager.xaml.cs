@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 using System.ComponentModel;
-using ComponentValue;
+using static XCalc.ComponentValue;
 using milaNo.SPICE;
 using System.Collections.Generic;
 using System.Linq;

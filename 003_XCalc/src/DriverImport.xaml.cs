@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using milaNo.SPICE;
-using milaNo.SPICE.Calculator;
+using static milaNo.SPICE.Calculator;
 using milaNo.Tools;
 using milaNo.Tools.Filters;
 using milaNo.UI;
@@ -478,7 +478,7 @@ namespace XCalc
             "C01.1 V01.1" + "\r\n" +
             "*SIGNAL* N02" + "\r\n" +
             "C01.2 S01.1";
-                sfr = new Solver(netl.Split(("\r\n").ToCharArray()), NetListFormat.TANGARAX);
+                sfr = new Solver(netl.Split(("\r\n").ToCharArray()), NetListFormat.PADS);
             }
             // The netlist has a single S element, the driver, whose impedance is replaced on every
             // call before solving.

@@ -1,5 +1,6 @@
 namespace XCalc
 {
+	using milaNo.SPICE;
 	using milaNo.Tools;
 	using milaNo.Tools.Filters;
 	using System;
@@ -197,6 +198,9 @@ namespace XCalc
 
         private void DATA_InputChanged(object sender, PropertyChangedEventArgs e)
         {
+            // A new reference file is imported and a new capacitor solved before the redraw.
+            if (e.PropertyName.StartsWith("File_")) ChangeReference();
+            if (e.PropertyName == "HighPassCapacitor") HighPass = null;
             D1.OnOutputChanged("FR_Display");
         }
 

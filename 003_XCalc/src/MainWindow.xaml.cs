@@ -399,6 +399,8 @@ namespace XCalc
                 // The constructor loads whatever already exists at the chosen path, and SaveAll
                 // then writes the full file set there.
                 PRJ = new XCalcProject(dlg.FileName);
+                // Open tabs still show the previous project's models, so they are closed.
+                vmd.Tabs.Clear();
                 PRJ.SaveAll();
             }
         }
@@ -411,6 +413,7 @@ namespace XCalc
             if (dlg.ShowDialog() == true)
             {
                 PRJ = new XCalcProject(dlg.FileName);
+                vmd.Tabs.Clear();
             }
         }
 

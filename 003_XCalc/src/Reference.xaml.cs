@@ -3,7 +3,6 @@ using milaNo.UI;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using XCalc.Localization;
 
 namespace XCalc
 {

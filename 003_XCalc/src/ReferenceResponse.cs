@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using milaNo.SPICE;
 using milaNo.Tools;
 using milaNo.Tools.Filters;
 using milaNo.UI;
@@ -48,6 +49,15 @@ namespace XCalc
                 ap.MouseDoubleClick += ap_MouseDoubleClick;
                 ap.ContextMenuClosing += ap_ContextMenuClosing;
                 ap.ContextMenuOpening += ap_ContextMenuOpening;
+                // Changes made while the plot was hidden were not drawn, so all curves are drawn
+                // when it is shown.
+                ap.IsVisibleChanged += (s, e) =>
+                {
+                    if (!ap.IsVisible) return;
+                    foreach (var name in PRJ.Drivers.Keys) RenderResponse("Drivers", name);
+                    foreach (var name in PRJ.Simulators.Keys) RenderResponse("Simulators", name);
+                    RenderTargetResponse();
+                };
             }
 
             PRJ = prj;

@@ -6,17 +6,16 @@ using milaNo.Tools.Filters;
 using milaNo.UI;
 using MathNet.Numerics;
 
-using Component = milaNo.SPICE.Component;
 using System.Linq;
 using XCalc.ResponeEditor;
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Documents;
-using milaNo.UI.Editor;
+using static milaNo.UI.Editor;
 using ComponentItem = milaNo.UI.Editor.ComponentItem;
 using System.Collections.Generic;
-using milaNo.SPICE.Optimizer;
+using static milaNo.SPICE.Optimizer;
 using System.Xml.Serialization;
 using MathNet.Numerics.LinearAlgebra.Double;
 
@@ -140,12 +139,25 @@ namespace XCalc
             public void Learn()
             {
                 LearnDB.Clear();
+                Run(CircuitSolver.CalcType.Learn);
+            }
+
+            /// <summary>
+            /// Fine-tunes the editor's present values on the same worker as Learn; LearnDB is kept.
+            /// </summary>
+            public void Fine()
+            {
+                Run(CircuitSolver.CalcType.FineTune);
+            }
+
+            private void Run(CircuitSolver.CalcType calcType)
+            {
                 BW = new System.ComponentModel.BackgroundWorker();
                 BW.ProgressChanged += BW_ProgressChanged;
                 BW.WorkerReportsProgress = true;
                 BW.DoWork += BW_DoWork;
                 BW.RunWorkerCompleted += BW_RunWorkerCompleted;
-                BW.RunWorkerAsync();
+                BW.RunWorkerAsync(calcType);
             }
 
             private void BW_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
@@ -157,7 +169,7 @@ namespace XCalc
 
             private void BW_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
             {
-                // solution is null until a Learn run has produced a result.
+                // solution is null until a Learn or Fine run has produced a result.
                 if (solution == null)
                     return;
 
@@ -185,7 +197,7 @@ namespace XCalc
                     }
                     catch (Exception) { return; }
 
-                    solution = Solver.Solve(EDITOR.netList, DRIVER.FR_Calc.Response, DRIVER.IMP_Calc.Response, RES.Response, CircuitSolver.CalcType.Learn, LearnDB, a => { BW.ReportProgress(a); return 1; });
+                    solution = Solver.Solve(EDITOR.netList, DRIVER.FR_Calc.Response, DRIVER.IMP_Calc.Response, RES.Response, (CircuitSolver.CalcType)e.Argument, LearnDB, a => { BW.ReportProgress(a); return 1; });
                 }
             }
         }
@@ -219,6 +231,10 @@ namespace XCalc
             DATA = model;
             DATA.OutputChanged += DATA_OutputChanged;
             DATA.DRIVER = prj.Drivers[driverName];
+            // A driver whose tab was never opened has no curves yet: its import runs here, as the
+            // integration screen runs it.
+            if (DATA.DRIVER.FR_Display == null || DATA.DRIVER.IMP_Display == null)
+                new DriverImport(driverName, DATA.DRIVER);
             DATA.TARGET = prj.Reference;
             if (DATA.EDITOR == null)
                 DATA.EDITOR = new EditorModel();
@@ -243,7 +259,7 @@ namespace XCalc
 
         private void btFine_Click(object sender, RoutedEventArgs e)
         {
-
+            DATA.Fine();
         }
     }
 

@@ -126,8 +126,8 @@ namespace XCalc.EnvSimulator
                         // IntersectWith treats both lines as unbounded, so these checks keep only
                         // points on both segments (within 1e-8). Through a corner, the later
                         // edge's match overwrites the earlier one.
-                        if (Math.Abs(line1.ClosestPointTo(x.Value, isSegment : true).DistanceTo(x.Value)) < 0.00000001)
-                            if (Math.Abs(edge.L.ClosestPointTo(x.Value, isSegment : true).DistanceTo(x.Value)) < 0.00000001)
+                        if (Math.Abs(line1.ClosestPointTo(x.Value, mustBeOnSegment: true).DistanceTo(x.Value)) < 0.00000001)
+                            if (Math.Abs(edge.L.ClosestPointTo(x.Value, mustBeOnSegment: true).DistanceTo(x.Value)) < 0.00000001)
                             {
                                     sum[i] = driver.Position.DistanceTo(x.Value);
                                     DebugPoint(x.Value);

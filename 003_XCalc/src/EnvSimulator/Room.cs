@@ -128,7 +128,7 @@ namespace XCalc.EnvSimulator
             return v + (v * percent * 2 * (RND_MT[thread].NextDouble() - 0.5));
         }
 
-        public static Point3D Rand3D(int thread, Point3D v, double percent)
+        public static Point3D Rand3D(int thread, Point3D v, double percent = 0.1)
         {
             return new Point3D(Rand(thread, v.X, percent), Rand(thread, v.Y, percent), Rand(thread, v.Z, percent));
         }
@@ -164,9 +164,9 @@ namespace XCalc.EnvSimulator
                 Distances.Add(nearestWalls[i].P.AbsoluteDistanceTo(Speaker));
             // The distance from the speaker to the line where two of the nearest walls meet, then
             // the same for the next two pairs.
-            Distances.Add(nearestWalls[0].P.IntersectionWith(nearestWalls[1].P, float.Epsilon).LineTo(Speaker).Length);
-            Distances.Add(nearestWalls[1].P.IntersectionWith(nearestWalls[2].P, float.Epsilon).LineTo(Speaker).Length);
-            Distances.Add(nearestWalls[2].P.IntersectionWith(nearestWalls[0].P, float.Epsilon).LineTo(Speaker).Length);
+            Distances.Add(nearestWalls[0].P.IntersectionWith(nearestWalls[1].P, float.Epsilon).ShortestLineTo(Speaker).Length);
+            Distances.Add(nearestWalls[1].P.IntersectionWith(nearestWalls[2].P, float.Epsilon).ShortestLineTo(Speaker).Length);
+            Distances.Add(nearestWalls[2].P.IntersectionWith(nearestWalls[0].P, float.Epsilon).ShortestLineTo(Speaker).Length);
             // The distance to the point where all three nearest planes meet.
             Distances.Add((Point3D.IntersectionOf(nearestWalls[0].P, nearestWalls[1].P, nearestWalls[2].P) - Speaker).Length);
 

@@ -57,7 +57,7 @@ namespace XCalc.EnvSimulator
         {
             get
             {
-                return new MathNet.Spatial.Euclidean.Plane(C1, C2, C3);
+                return MathNet.Spatial.Euclidean.Plane.FromPoints(C1, C2, C3);
             }
         }
         /// <summary>
