@@ -2,7 +2,6 @@ using milaNo.SPICE;
 using milaNo.Tools;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace XCalc
@@ -22,9 +21,6 @@ namespace XCalc
             { ComponentRange.E24, new[] { 1.0, 1.1, 1.2, 1.3, 1.5, 1.6, 1.8, 2.0, 2.2, 2.4, 2.7, 3.0, 3.3, 3.6, 3.9, 4.3, 4.7, 5.1, 5.6, 6.2, 6.8, 7.5, 8.2, 9.1 } },
         };
 
-        const string Prefixes = "pnumkM";
-        static readonly double[] Factors = { 1e-12, 1e-9, 1e-6, 1e-3, 1e3, 1e6 };
-
         /// <summary>
         /// A value in the model's units; a prefix written after the number ("10u") stands for
         /// itself instead.
@@ -32,18 +28,8 @@ namespace XCalc
         static double Read(string text, string suffix)
         {
             text = text.Trim();
-            if (text.Length > 0 && Prefixes.IndexOf(text[text.Length - 1]) >= 0)
-            {
-                suffix = text.Substring(text.Length - 1);
-                text = text.Substring(0, text.Length - 1);
-            }
-            return double.Parse(text, CultureInfo.CurrentCulture) * Factor(suffix);
-        }
-
-        static double Factor(string suffix)
-        {
-            int i = Prefixes.IndexOf(suffix ?? "");
-            return suffix == null || suffix == "" || i < 0 ? 1 : Factors[i];
+            if (text.Length == 0 || !char.IsLetter(text[text.Length - 1])) text += suffix;
+            return double.Parse(FriendlyValue.Parse(text));
         }
 
         /// <summary>
@@ -53,7 +39,7 @@ namespace XCalc
         /// </summary>
         public IEnumerable<ComponentsDB.ComponentExpression> GetRange(ComponentValue.ComponentValueModel model, string component)
         {
-            double unit = Factor(model.DefaultSuffix);
+            double unit = Read("1", model.DefaultSuffix);
             var parts = new SortedDictionary<double, int>();
 
             if (model.HasStdValues)
