@@ -105,17 +105,14 @@ namespace XCalc.Tests
             }
         }
 
-        // The speaker's voltage in dB for the Rlc netlist with the given R01, L01 and C01 values.
-        static double[] RlcDb(double r, double l, double c, double[] freq)
+        // The speaker's voltage in dB on FreqCalc for the Rlc netlist with the given R01, L01 and C01 values.
+        static double[] RlcDb(double r, double l, double c)
         {
             var s = new Solver(Rlc, NetListFormat.PADS);
             Part(s, "R01")._value = r;
             Part(s, "L01")._value = l;
             Part(s, "C01")._value = c;
-            foreach (var e in s.Elements) e.Evaluate();
-            s.PrepareSolver();
-            s.RebuildStaticMatrix();
-            return Speaker(s, freq).Select(a => 20 * Math.Log10(a.Magnitude)).ToArray();
+            return ResultDb(s);
         }
 
         static Complex[] FromDb(double[] db) => db.Select(a => new Complex(Math.Pow(10, a / 20), 0)).ToArray();
@@ -142,7 +139,7 @@ namespace XCalc.Tests
                 "*PART*", "S01\t8\t8", "V01\t1\t1", "L01\t" + l + "\t0.0001..0.025", "C01\t" + c + "\t0..0.0002", "*NET*",
                 "*SIGNAL* N01", "V01.1 L01.1", "*SIGNAL* 0", "V01.2 S01.2 C01.2", "*SIGNAL* N02", "L01.2 S01.1 C01.1"
             };
-            var target = Speaker(new Solver(lc("0.0033", "6.8E-06"), NetListFormat.PADS), Sequences.FreqCalc).Select(a => 20 * Math.Log10(a.Magnitude)).ToArray();
+            var target = ResultDb(new Solver(lc("0.0033", "6.8E-06"), NetListFormat.PADS));
             var data = new List<Optimizer.LearnData>();
             var best = new Optimizer().OptimizeMT("S01", Sequences.FreqCalc, FromDb(target), Solvers(3, lc("0.002", "4.7E-06")),
                 Optimizer.OptimizeType.Learn, RandomizeType.RealValues, data, null);
@@ -153,7 +150,7 @@ namespace XCalc.Tests
         [Fact]
         public void FineEndsNoWorseThanItsStartAndBetterFromAFarStart()
         {
-            var target = RlcDb(2, 0.002, 4.7e-6, Sequences.FreqCalc);
+            var target = RlcDb(2, 0.002, 4.7e-6);
             foreach (var start in new[] { new[] { 2, 0.002, 4.7e-6 }, new[] { 2, 0.02, 100e-6 } })
             {
                 var solvers = Solvers(3);
@@ -163,7 +160,7 @@ namespace XCalc.Tests
                     Part(s, "C01")._value = start[2];
                     foreach (var e in s.Elements) e.Evaluate();
                 }
-                var before = MeanError(target, RlcDb(start[0], start[1], start[2], Sequences.FreqCalc));
+                var before = MeanError(target, RlcDb(start[0], start[1], start[2]));
                 var best = new Optimizer().OptimizeMT("S01", Sequences.FreqCalc, FromDb(target), solvers,
                     Optimizer.OptimizeType.Fine, RandomizeType.Percent, null, null);
                 var after = MeanError(target, ResultDb(best));
