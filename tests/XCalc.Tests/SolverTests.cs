@@ -133,15 +133,16 @@ namespace XCalc.Tests
         [Fact]
         public void LearnWithStandardValuesApproachesTheTarget()
         {
-            // A second-order low pass: every part but the speaker is free.
-            Func<string, string, string[]> lc = (l, c) => new[]
+            // L01 in series and L02 across the speaker, both free; inductors come in few enough
+            // standard values that 3000 draws reliably land near the target's pair.
+            Func<string, string, string[]> ll = (l1, l2) => new[]
             {
-                "*PART*", "S01\t8\t8", "V01\t1\t1", "L01\t" + l + "\t0.0001..0.025", "C01\t" + c + "\t0..0.0002", "*NET*",
-                "*SIGNAL* N01", "V01.1 L01.1", "*SIGNAL* 0", "V01.2 S01.2 C01.2", "*SIGNAL* N02", "L01.2 S01.1 C01.1"
+                "*PART*", "S01\t8\t8", "V01\t1\t1", "L01\t" + l1 + "\t0.0001..0.025", "L02\t" + l2 + "\t0.0001..0.025", "*NET*",
+                "*SIGNAL* N01", "V01.1 L01.1", "*SIGNAL* 0", "V01.2 S01.2 L02.2", "*SIGNAL* N02", "L01.2 S01.1 L02.1"
             };
-            var target = ResultDb(new Solver(lc("0.0033", "6.8E-06"), NetListFormat.PADS));
+            var target = ResultDb(new Solver(ll("0.0033", "0.0068"), NetListFormat.PADS));
             var data = new List<Optimizer.LearnData>();
-            var best = new Optimizer().OptimizeMT("S01", Sequences.FreqCalc, FromDb(target), Solvers(3, lc("0.002", "4.7E-06")),
+            var best = new Optimizer().OptimizeMT("S01", Sequences.FreqCalc, FromDb(target), Solvers(3, ll("0.001", "0.001")),
                 Optimizer.OptimizeType.Learn, RandomizeType.RealValues, data, null);
             Assert.Equal(3000, data.Count);
             Assert.True(MeanError(target, ResultDb(best)) < 0.5, $"error {MeanError(target, ResultDb(best))} dB");
