@@ -157,14 +157,16 @@ namespace XCalc
             this.RB5.GroupName = "c" + gr;
             this.RB6.GroupName = "c" + gr;
 
+            // The imports get the driver keys the pair was opened under ("Tweeter+Midrange"), as
+            // the Drivers tab gives them.
             D1 = d1; 
-            DD1 = new DriverImport(D1.Name, D1);
+            DD1 = new DriverImport(name.Split('+')[0], D1);
             D1.OutputChanged += D1_OutputChanged;
             this.GB2.DataContext = D1.Settings;
             this.GB2.Header = D1.Name;
 
             D2 = d2; 
-            DD2 = new DriverImport(D2.Name, D2);
+            DD2 = new DriverImport(name.Split('+')[1], D2);
             D2.OutputChanged += D1_OutputChanged;
             this.GB1.DataContext = D2.Settings;
             this.GB1.Header = D2.Name;
@@ -342,9 +344,15 @@ namespace XCalc
 			this.InitializeComponent();
 		}
 
+		/// <summary>
+		/// Each driver's offset field shows its delay in the text block under it, as the Drivers
+		/// tab does. The capacitor field shares this handler and shows nothing.
+		/// </summary>
 		private void FR_Offset_MM_ValueChanged(object sender, RoutedPropertyChangedEventArgs<Object> e)
 		{
-
+			TextBlock ms = sender == FR_Offset_MM ? FR_Offset_MS : sender == FR_Offset_MM1 ? FR_Offset_MS1 : null;
+			if (ms != null && e.NewValue != null)
+				ms.Text = "(" + (Convert.ToDouble(e.NewValue) / Constants.SoundSpeed).ToString("N4") + "mS)";
 		}
 
 		private void FR_Offset_DB_ValueChanged(object sender, RoutedPropertyChangedEventArgs<Object> e)
