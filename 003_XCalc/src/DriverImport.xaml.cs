@@ -260,13 +260,13 @@ namespace XCalc
             bool _FR_Compensation;
             public bool FR_Compensation { get { return _FR_Compensation; } set { if (_FR_Compensation == value) return; _FR_Compensation = value; ChangeLevel = FR_Change.Compensation; OnPropertyChanged("FR_Compensation"); } }
             String _IMP_File = "";
-            public String IMP_File { get { return _IMP_File; } set { if (_IMP_File == value) return; _IMP_File = value; ChangeLevel_IMP = FR_Change.Input; OnPropertyChanged("IMP_File"); } }
+            public String IMP_File { get { return _IMP_File; } set { if (_IMP_File == value) return; _IMP_File = value; ChangeLevel_IMP = FR_Change.Input; if (FR_Compensation) ChangeLevel = FR_Change.Compensation; OnPropertyChanged("IMP_File"); } }
             double _IMP_Smoothing;
-            public double IMP_Smoothing { get { return _IMP_Smoothing; } set {  if (_IMP_Smoothing == value) return; _IMP_Smoothing = value; ChangeLevel_IMP = FR_Change.Smoothing; OnPropertyChanged("IMP_Smoothing"); } }
+            public double IMP_Smoothing { get { return _IMP_Smoothing; } set {  if (_IMP_Smoothing == value) return; _IMP_Smoothing = value; ChangeLevel_IMP = FR_Change.Smoothing; if (FR_Compensation) ChangeLevel = FR_Change.Compensation; OnPropertyChanged("IMP_Smoothing"); } }
             bool _IMP_Smooth_Power = true;
-            public bool IMP_Smooth_Power { get { return _IMP_Smooth_Power; } set { if (_IMP_Smooth_Power == value) return; _IMP_Smooth_Power = value; ChangeLevel_IMP = FR_Change.Smoothing; OnPropertyChanged("IMP_Smooth_Power"); } }
+            public bool IMP_Smooth_Power { get { return _IMP_Smooth_Power; } set { if (_IMP_Smooth_Power == value) return; _IMP_Smooth_Power = value; ChangeLevel_IMP = FR_Change.Smoothing; if (FR_Compensation) ChangeLevel = FR_Change.Compensation; OnPropertyChanged("IMP_Smooth_Power"); } }
             bool _IMP_Smooth_Complex;
-            public bool IMP_Smooth_Complex { get { return _IMP_Smooth_Complex; } set { if (_IMP_Smooth_Complex == value) return; _IMP_Smooth_Complex = value; ChangeLevel_IMP = FR_Change.Smoothing; OnPropertyChanged("IMP_Smooth_Complex");}}
+            public bool IMP_Smooth_Complex { get { return _IMP_Smooth_Complex; } set { if (_IMP_Smooth_Complex == value) return; _IMP_Smooth_Complex = value; ChangeLevel_IMP = FR_Change.Smoothing; if (FR_Compensation) ChangeLevel = FR_Change.Compensation; OnPropertyChanged("IMP_Smooth_Complex");}}
             MergeSettings _mergeSettings;
             public MergeSettings mergeSettings { get { return _mergeSettings; } set { _mergeSettings = value; OnPropertyChanged("mergeSettings"); } }
 
