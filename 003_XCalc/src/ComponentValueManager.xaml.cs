@@ -14,7 +14,8 @@ namespace XCalc
     {
         /// <summary>
         /// Each model drives one column of the panel; its PropertyChanged handler rebuilds the
-        /// matching shared list in ComponentsDB.
+        /// matching shared list in ComponentsDB from the model it is sent, so a project load runs
+        /// the same handlers.
         /// </summary>
         ComponentValueModel R, L, C;
         public ComponentValueManager(ComponentValueModel r,ComponentValueModel l, ComponentValueModel c)
@@ -30,33 +31,33 @@ namespace XCalc
             C.PropertyChanged += C_PropertyChanged;
         }
 
-        private void C_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        internal static void C_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Clearing before AddRange makes the list hold only the current range; without it,
             // repeated changes would append duplicates.
             ComponentsDB.DB["C"].Clear();
             ComponentValueController t = new ComponentValueController();
-            ComponentsDB.DB["C"].AddRange(t.GetRange(C, "C"));
+            ComponentsDB.DB["C"].AddRange(t.GetRange((ComponentValueModel)sender, "C"));
             // The cached array and its length are rebuilt after the list, so both always match the
             // latest range.
             ComponentsDB.DBC = (from a in ComponentsDB.DB["C"] select a.Value).ToArray();
             ComponentsDB.DBC_L = ComponentsDB.DBC.Length;
         }
 
-        private void L_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        internal static void L_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             ComponentsDB.DB["L"].Clear();
             ComponentValueController t = new ComponentValueController();
-            ComponentsDB.DB["L"].AddRange(t.GetRange(L, "L"));
+            ComponentsDB.DB["L"].AddRange(t.GetRange((ComponentValueModel)sender, "L"));
             ComponentsDB.DBL = (from a in ComponentsDB.DB["L"] select a.Value).ToArray();
             ComponentsDB.DBL_L = ComponentsDB.DBL.Length;
         }
 
-        private void R_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        internal static void R_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             ComponentsDB.DB["R"].Clear();
             ComponentValueController t = new ComponentValueController();
-            ComponentsDB.DB["R"].AddRange(t.GetRange(R, "R"));
+            ComponentsDB.DB["R"].AddRange(t.GetRange((ComponentValueModel)sender, "R"));
             ComponentsDB.DBR =(from a in ComponentsDB.DB["R"] select a.Value).ToArray();
             ComponentsDB.DBR_L = ComponentsDB.DBR.Length;
         }

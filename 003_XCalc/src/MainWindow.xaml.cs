@@ -106,6 +106,10 @@ namespace XCalc
                 // Select is lazy, so ToList is what actually runs SetDefaults on each of the R, L
                 // and C component series.
                 ComponentValues.Select(a => { a.Value.SetDefaults(a.Key); return 0; }).ToList();
+                // ComponentsDB gets the loaded sets as an edit on the Component Values tab gives them.
+                ComponentValueManager.R_PropertyChanged(ComponentValues["R"], null);
+                ComponentValueManager.L_PropertyChanged(ComponentValues["L"], null);
+                ComponentValueManager.C_PropertyChanged(ComponentValues["C"], null);
 
                 // load singles
                 Info = Load<ProjectInfo>(ProjectPath + "\\" + ProjectFile);
