@@ -294,9 +294,9 @@ namespace XCalc
 
             foreach (var d in DATA.Drivers)
             {
-                // Drivers without filters are neither drawn nor summed; their earlier layer is
-                // left on the plot.
-                if (d.Filters.Count == 0) continue;
+                // Drivers without filters are neither drawn nor summed, and their earlier layer
+                // is cleared from the plot.
+                if (d.Filters.Count == 0) { ap.ClearLayer("FR_Target_" + d.Name); continue; }
                 var drv = d.Response(freq);
 
                 if (d.Name != "Global")
@@ -310,6 +310,7 @@ namespace XCalc
             }
 
             if (total != null) SetLayer("FR_Target_zTotal", LayerType.Reference_Total, total.Response);
+            else ap.ClearLayer("FR_Target_zTotal");
 
             ap.Refresh();
         }
