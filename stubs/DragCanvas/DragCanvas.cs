@@ -72,9 +72,11 @@ namespace WPF.JoshSmith.Controls
             e.Handled = true;
         }
 
-        protected override void OnMouseMove(MouseEventArgs e)
+        // The tunnelling pass, whose class handler runs before the canvas's own PreviewMouseMove
+        // handlers, so the editor redraws the wires with the part where it now is.
+        protected override void OnPreviewMouseMove(MouseEventArgs e)
         {
-            base.OnMouseMove(e);
+            base.OnPreviewMouseMove(e);
             if (dragged == null)
                 return;
 
