@@ -296,8 +296,8 @@ namespace milaNo.SPICE
             }
 
             /// <summary>
-            /// For Series, every other element on existingElement.Node1 is moved to a new node
-            /// numNode + 1. The new element bridges the old node and the new one, so it ends up in
+            /// For Series, every other part on existingElement.Node1, sources included, is moved to
+            /// a new node numNode + 1. The new element bridges the old node and the new one, so it ends up in
             /// series with existingElement. For Paralel, the new element takes existingElement's
             /// two nodes.
             /// </summary>
@@ -311,9 +311,9 @@ namespace milaNo.SPICE
                     newElement.Node1 = oldnode;
                     newElement.Node2 = newnode;
 
-                    // Elements holds only R, S, L and C parts, so sources and O parts on the old
-                    // node keep their connection to it.
-                    foreach (var e in Elements.Where(a => a.Designator != existingElement.Designator))
+                    // NetList, not Elements (R, S, L and C only), so a source on the old node moves
+                    // too and existingElement is left on the old node with the new element alone.
+                    foreach (var e in NetList.Where(a => a.Designator != existingElement.Designator))
                     {
                         if (e.Node1 == oldnode)
                         {

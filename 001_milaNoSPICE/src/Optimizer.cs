@@ -20,12 +20,12 @@ namespace milaNo.SPICE
         int SequenceLength;
 
         /// <summary>
-        /// Mean absolute magnitude difference. It uses SequenceLength, which this class never sets,
-        /// so the length stays 0.
+        /// Mean absolute magnitude difference over the points of Reference.
         /// </summary>
         public double CompareResults(Complex[] Reference, Complex[] Compare)
         {
             double result = 0;
+            SequenceLength = Reference.Length;
             for (int i = 0; i < SequenceLength; i++)
             {
                 result += Math.Abs(Reference[i].Magnitude - Compare[i].Magnitude);
@@ -153,10 +153,11 @@ namespace milaNo.SPICE
                             rng[t]
                         );
 
-                    // Incrementing under the lock keeps the count exact; the progress report
-                    // itself is made outside the lock.
-                    lock (this) done++;
-                    if (ReportProgress != null) ReportProgress(done * 100 / threadsCount);
+                    // The count is incremented and read under the lock, so each thread reports
+                    // its own value; the progress report itself is made outside the lock.
+                    int reached;
+                    lock (this) reached = ++done;
+                    if (ReportProgress != null) ReportProgress(reached * 100 / threadsCount);
 
                 });
 
@@ -166,9 +167,8 @@ namespace milaNo.SPICE
             // Learn falls through to here too, so fresh samples are searched in the same call.
             if (optimizeType == OptimizeType.FromData || optimizeType == OptimizeType.Learn)
             {
-                // Integer division: up to threadsCount - 1 trailing entries are never searched.
-                // Fewer entries than threads leaves every slice empty, and then _bestId stays -1
-                // and indexing throws.
+                // Integer division: the last thread also takes the up to threadsCount - 1
+                // trailing entries. Fewer entries than threads leaves the other slices empty.
                 var threadLength = DATA.Count() / threadsCount;
                 var results = new Tuple<double, LearnData>[threadsCount];
                 Parallel.For(0, threadsCount, t =>
@@ -176,7 +176,7 @@ namespace milaNo.SPICE
 
 
                     optimizer[t] = new Optimizer();
-                    results[t] = optimizer[t].OptimizeFromData(Freq, reference, t * threadLength, threadLength, DATA);
+                    results[t] = optimizer[t].OptimizeFromData(Freq, reference, t * threadLength, t == threadsCount - 1 ? DATA.Count() - t * threadLength : threadLength, DATA);
 
 
                 });
@@ -209,7 +209,7 @@ namespace milaNo.SPICE
         public Tuple<double, LearnData> OptimizeFromData(
             double[] Freq, double[] Reference, int dataOffset, int dataLength,  List<LearnData> DataSource)
         {
-            var best = 1000000d;
+            var best = double.PositiveInfinity;
             int _bestId = -1;
             var i = 0;
             for (i = 0; i < dataLength; i ++)
@@ -226,7 +226,8 @@ namespace milaNo.SPICE
 
 
 
-            return new Tuple<double, LearnData>(best, DataSource[_bestId]);
+            // An empty slice, or one with no finite comparison, ranks last with no data.
+            return new Tuple<double, LearnData>(best, _bestId < 0 ? new LearnData() : DataSource[_bestId]);
             
 
             

@@ -87,9 +87,8 @@ namespace milaNo.SPICE
             // is remapped to match.
             if (NETS.Contains("0") || NETS.Contains("GND"))
             {
-                // This looks only for "0". If only "GND" exists, IndexOf returns -1, which is not
-                // 0, so the swap still runs with -1.
-                var _dev = NETS.IndexOf("0");
+                // A net named "0" is ground; else the one named "GND" is.
+                var _dev = NETS.Contains("0") ? NETS.IndexOf("0") : NETS.IndexOf("GND");
 
                 if (_dev != 0)
                 {

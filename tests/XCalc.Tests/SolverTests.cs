@@ -44,11 +44,14 @@ namespace XCalc.Tests
         {
             var series = Speaker(new Solver(SeriesC, NetListFormat.PADS), Freq);
             var rlc = Speaker(new Solver(Rlc, NetListFormat.PADS), Freq);
+            // The same netlist with its ground net named GND instead of 0.
+            var gnd = Speaker(new Solver(Rlc.Select(l => l == "*SIGNAL* 0" ? "*SIGNAL* GND" : l), NetListFormat.PADS), Freq);
             for (int k = 0; k < Freq.Length; k++)
             {
                 Near(R / (R + Zc(Freq[k], C)), series[k]);
                 var zp = Par(R, Zc(Freq[k], C));
                 Near(zp / (zp + Rs + Zl(Freq[k], L)), rlc[k]);
+                Near(rlc[k], gnd[k]);
             }
         }
 
@@ -76,6 +79,13 @@ namespace XCalc.Tests
                     Near(type == Solver.ElementInsertType.Series ? R / (R + 4 + zc) : Par(R, 4) / (Par(R, 4) + zc), v[k]);
                 }
             }
+
+            // The speaker's first node is shared with the source alone.
+            var direct = new Solver(new[] { "*PART*", "S01\t8\t8", "V01\t1\t1", "*NET*", "*SIGNAL* 0", "V01.2 S01.2", "*SIGNAL* N01", "V01.1 S01.1" }, NetListFormat.PADS);
+            direct.ElementInsert(new Element(new ParseElement() { Designator = "R02", Value = "4" }), Part(direct, "S01"), Solver.ElementInsertType.Series);
+            direct.PrepareSolver();
+            direct.RebuildStaticMatrix();
+            Near(R / (R + 4), Speaker(direct, Freq)[0]);
         }
 
         [Fact]
@@ -173,14 +183,24 @@ namespace XCalc.Tests
         public void FromDataPicksTheNearestLearnData()
         {
             var target = new[] { -1.0, -2, -3 };
-            var data = new[] { 0.0, 5, 10, 20 }.Select(o => new Optimizer.LearnData()
+            // The nearest entry is last: 3 threads leave it over, 5 threads are more than entries.
+            var data = new[] { 0.0, 5, 20, 10 }.Select(o => new Optimizer.LearnData()
             {
                 Response = target.Select(a => a - 1 + o / 10).ToArray(),
                 Components = new[] { o, o, o, o }
             }).ToList();
-            var best = new Optimizer().OptimizeMT("S01", new[] { 100.0, 1000, 10000 }, FromDb(target), Solvers(2),
-                Optimizer.OptimizeType.FromData, RandomizeType.RealValues, data, null);
-            Assert.All(best.Elements, e => Assert.Equal(10, e._value));
+            foreach (var threads in new[] { 2, 3, 5 })
+            {
+                var best = new Optimizer().OptimizeMT("S01", new[] { 100.0, 1000, 10000 }, FromDb(target), Solvers(threads),
+                    Optimizer.OptimizeType.FromData, RandomizeType.RealValues, data, null);
+                Assert.All(best.Elements, e => Assert.Equal(10, e._value));
+            }
+        }
+
+        [Fact]
+        public void CompareResultsIsTheMeanMagnitudeDifference()
+        {
+            Assert.Equal(1.5, new Optimizer().CompareResults(new Complex[] { 1, 2 }, new Complex[] { 2, new Complex(0, -4) }));
         }
 
         [Fact]
