@@ -43,9 +43,10 @@ namespace XCalc1
             POINT Xy = new POINT();
             Xy.X = -1;
             Xy.Y = -1;
-            // Virtual key 0x02 is the right mouse button. Any nonzero state counts as held, and if
-            // it is not held the method returns (-1, -1).
-            if (GetAsyncKeyState(0x02) != 0) // RMB is pressed
+            // Virtual key 0x02 is the right mouse button. The high bit means held now (the low bit
+            // only tells of a press since the last call); if it is not held the method returns
+            // (-1, -1).
+            if ((GetAsyncKeyState(0x02) & 0x8000) != 0) // RMB is pressed
             {
                 GetCursorPos(out Xy);
             }
@@ -81,6 +82,8 @@ namespace XCalc1
 
                             if ((p.X != this._x) || (p.Y != this._y))
                             {
+                                this._x = p.X;
+                                this._y = p.Y;
                                 if (p.X != -1)
                                 {
                                     // Offset is start minus current, so moving right or down gives
@@ -122,8 +125,8 @@ namespace XCalc1
             Matrix m = PresentationSource.FromVisual(Application.Current.MainWindow).CompositionTarget.TransformToDevice;
             // The primary screen size in device-independent units is scaled to pixels, e.g. 1280 ×
             // 1.5 = 1920.
-            double dpiX = SystemParameters.PrimaryScreenWidth * m.M22;
-            double dpiY = SystemParameters.PrimaryScreenHeight * m.M11;
+            double dpiX = SystemParameters.PrimaryScreenWidth * m.M11;
+            double dpiY = SystemParameters.PrimaryScreenHeight * m.M22;
 
 
             Point ret = new Point(dpiX, dpiY);

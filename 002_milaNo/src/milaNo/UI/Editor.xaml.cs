@@ -120,9 +120,9 @@ namespace milaNo.UI
                 count++;
             }
 
-            // Average of the root-sum over the nets; with an empty NetList count is 0 and the
-            // result is NaN, and NaN never compares smaller, so no candidate would become best.
-            return sum / count;
+            // Average of the root-sum over the nets; an empty NetList scores 0, so the first
+            // candidate becomes best.
+            return count == 0 ? 0 : sum / count;
         }
 
         public void Rearrange()
@@ -292,7 +292,7 @@ namespace milaNo.UI
             return new PointFlow()
             {
                 Position = new Point(y, x),
-                Direction = new Point(y + dch, x + dcv)
+                Direction = new Point(dch, dcv)
             };
         }
 
@@ -454,13 +454,13 @@ namespace milaNo.UI
             this.ValueDragComponent = (EleComponent)sender;
             try
             {
-                // Any value that cannot be parsed starts the drag from 0, and since the new value
-                // is a multiple of the start value it then stays 0.
+                // A value that cannot be parsed starts no drag, so it is not overwritten.
                 ValueDragComponent_InitValue = double.Parse(FriendlyValue.Parse(this.ValueDragComponent.V));
             }
             catch (Exception)
             {
                 ValueDragComponent_InitValue = 0;
+                return;
             }
             MouseTracker tr = new MouseTracker();
             tr.MouseMove += T_MouseMove;
@@ -567,7 +567,7 @@ namespace milaNo.UI
         public void LoadFrom(string f)
         {
             SimNetList netlistobj;
-            using (Stream stream = System.IO.File.Open(f, System.IO.FileMode.Open))
+            using (Stream stream = System.IO.File.Open(f, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(SimNetList));
                 netlistobj = (SimNetList)serializer.Deserialize(stream);

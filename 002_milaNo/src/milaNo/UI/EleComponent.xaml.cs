@@ -431,15 +431,15 @@ namespace milaNo.UI
 
         private void TXT_R_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Text containing ".." is skipped. A parse failure is swallowed, leaving TXT_V
-            // unchanged and raising no OnChange.
+            // Text containing ".." is skipped. A parse failure is swallowed, leaving V
+            // unchanged and raising no OnChange. V also recomputes the description.
             if (!TXT_R.Text.Contains(".."))
             {
                 try
                 {
                     string v = FriendlyValue.Parse(TXT_R.Text);
                     // double.Parse uses the current culture for the decimal separator.
-                    TXT_V.Text = FriendlyValue.Unparse(double.Parse(v), this.Designator);
+                    V = FriendlyValue.Unparse(double.Parse(v), this.Designator);
                     if (OnChange != null) OnChange.Invoke(this, new EventArgs());
                 }
                 catch (Exception) { }
