@@ -76,8 +76,8 @@ namespace XCalc
                         testRoom.Walls[q].Diffuse = Room.RandRange(t, 0.01, 0.9);
                     }
 
-                    var refs = room.Reflections(10, CalcType.RecursiveValidate);
-                    var ray = room.RayTrace_Distance(RND_MT[t], refs.Count() / 10, 10).ToArray();
+                    var refs = testRoom.Reflections(10, CalcType.RecursiveValidate);
+                    var ray = testRoom.RayTrace_Distance(RND_MT[t], refs.Count() / 10, 10).ToArray();
 
                     TransferFunction t1 = testRoom.ModelReflection(F, ray, DistanceEvaluator.Complex, ReflectionType.RayTrace);
                     TransferFunction t2 = testRoom.ModelReflection(F, refs, DistanceEvaluator.Complex, ReflectionType.Image);
@@ -214,6 +214,8 @@ namespace XCalc
         /// </summary>
         public void tuneImpulse(double a, double b, double c, double d, double e)
         {
+            // Until a room is selected there are no impulses to weight.
+            if (impR == null) return;
             double ff = ffs;
 
             Impulse ir = (impR * a + impD * b + impBaffle * c);
@@ -240,7 +242,8 @@ namespace XCalc
 
         /// <summary>
         /// This reads CurrentRoom, so it must run after CurrentRoom is assigned. If the reference
-        /// file is absent, impRef keeps its previous value.
+        /// file is absent, impRef keeps its previous value; with none yet, the reference steps are
+        /// skipped.
         /// </summary>
         public void SetImpulse(string path, string f)
         {
@@ -257,7 +260,8 @@ namespace XCalc
             Baffle b = new Baffle(null);
             impBaffle = b.ModelBaffleImpulse(30, dist).Normalize().Trim(0.0001);
 
-            impRef.LowPass(filll);
+            if (impRef == null) return;
+            impRef = impRef.LowPass(filll);
 
             // decd is the gated direct part of the high-passed reference. non is the reference
             // with decd deconvolved out, and dif is the reference with non deconvolved out.

@@ -206,8 +206,8 @@ namespace XCalc
                     // Index i assumes the response lies on Sequences.FreqDisplay, which Import
                     // guarantees. The added phase is 2π·d/λ, with Phase in mm. At 1000 Hz and a
                     // sound speed of 343 m/s, λ is 0.343 m, so 100 mm adds about 1.83 rad. Invert
-                    // adds another π.
-                    if (Phase != 0)
+                    // adds another π, at any distance.
+                    if (Phase != 0 || Phase_INV)
                         result.Response = result.Response.Select((a, i) => Complex.FromPolarCoordinates(
                                 a.Magnitude,
                                 a.Phase + (Phase_INV ? Math.PI : 0) + 2 * Math.PI * (Phase / 1000) / (Constants.SoundSpeed / Sequences.FreqDisplay[i]))

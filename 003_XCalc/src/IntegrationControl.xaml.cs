@@ -277,7 +277,7 @@ namespace XCalc
             if (D1.FR_Display == null)
                 return;
 
-            if (D1.FR_Display == null)
+            if (D2.FR_Display == null)
                 return;
 
             // With the capacitor enabled, nothing can be drawn until driver 1's impedance exists,

@@ -124,13 +124,14 @@ namespace XCalc
             {
                 try
                 {
-                    // On an exception the stream is not closed here and the file handle stays open
-                    // until the stream is finalized.
-                    Stream FileStream = File.Open(fName, FileMode.Open);
-                    XmlSerializer Deserializer = new XmlSerializer(typeof(T));
-                    var O = (T)Deserializer.Deserialize(FileStream);
-                    FileStream.Close();
-                    return O;
+                    // Opened for reading only, and closed on an exception too.
+                    using (Stream FileStream = File.Open(fName, FileMode.Open, FileAccess.Read))
+                    {
+                        XmlSerializer Deserializer = new XmlSerializer(typeof(T));
+                        var O = (T)Deserializer.Deserialize(FileStream);
+                        FileStream.Close();
+                        return O;
+                    }
                 }
                 catch (Exception exc)
                 {
@@ -232,7 +233,8 @@ namespace XCalc
             Exception exc = (Exception)e.ExceptionObject;
             var exceptions = DigException(exc);
             var s = exceptions.Aggregate((a, b) => a + "\r\n" + b);
-            Clipboard.SetText(s);
+            // The clipboard needs the UI thread; the handler may run on a worker thread.
+            Dispatcher.Invoke(() => Clipboard.SetText(s));
             MessageBox.Show(s);
         }
        
@@ -378,6 +380,8 @@ namespace XCalc
             String windowName = "";
             String windowSub = "";
             TreeViewItem obj = e.Source as TreeViewItem;
+            // A double-click beside the items opens nothing.
+            if (obj == null) return;
             // Child nodes open using their parent's header as the window name; top-level nodes
             // open with an empty sub name.
             if (obj.Parent is TreeViewItem)
@@ -405,6 +409,7 @@ namespace XCalc
                 PRJ = new XCalcProject(dlg.FileName);
                 // Open tabs still show the previous project's models, so they are closed.
                 vmd.Tabs.Clear();
+                Title = PRJ.ProjectName + Title.Substring(Title.LastIndexOf(" - XCalc v"));
                 PRJ.SaveAll();
             }
         }
@@ -418,6 +423,7 @@ namespace XCalc
             {
                 PRJ = new XCalcProject(dlg.FileName);
                 vmd.Tabs.Clear();
+                Title = PRJ.ProjectName + Title.Substring(Title.LastIndexOf(" - XCalc v"));
             }
         }
 

@@ -330,12 +330,14 @@ namespace XCalc
 
         public void LoadFrom(string f)
         {
-            var stream = File.Open(f, FileMode.Open);
-            var ser = new XmlSerializer(typeof(List<RefDriver>));
-            // DTD processing is prohibited and no resolver is set, so a loaded file cannot pull in
-            // external entities.
-            DATA.Drivers = (List<RefDriver>)ser.Deserialize(XmlReader.Create(stream, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-            stream.Close();
+            using (var stream = File.Open(f, FileMode.Open, FileAccess.Read))
+            {
+                var ser = new XmlSerializer(typeof(List<RefDriver>));
+                // DTD processing is prohibited and no resolver is set, so a loaded file cannot pull
+                // in external entities.
+                DATA.Drivers = (List<RefDriver>)ser.Deserialize(XmlReader.Create(stream, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
+                stream.Close();
+            }
             // "LOAD" makes the control points reload from the new driver list.
             DATA.OnInputChanged("LOAD");
         }

@@ -97,16 +97,17 @@ namespace XCalc
                 // Calc
                 if ("FR_Calc,IMP_Calc,NetList,RELOAD".Contains(e.PropertyName))
                 {
-                    // Learned data belongs to the old calculation inputs. Emptying it also turns
-                    // off the fast refit below until Learn runs again.
-                    LearnDB.Clear();
+                    // Learned data belongs to the old calculation inputs. A new empty list also turns
+                    // off the fast refit below until Learn runs again, and leaves a running Learn
+                    // its own list.
+                    LearnDB = new List<LearnData>();
                     CalculationProgress = 0;
                     OnOutputChanged("CalculationProgress");
                 }
 
-                // The fast refit needs a finished Learn (non-empty LearnDB) and both a target and
-                // a driver.
-                if (e.PropertyName.Length == 36 && LearnDB.Count > 0 && TARGET != null && DRIVER != null)
+                // The fast refit needs a finished Learn (non-empty LearnDB, no worker running) and
+                // both a target and a driver.
+                if (e.PropertyName.Length == 36 && LearnDB.Count > 0 && !BW.IsBusy && TARGET != null && DRIVER != null)
                 {
 
                     TransferFunction RES;
@@ -138,6 +139,8 @@ namespace XCalc
             /// </summary>
             public void Learn()
             {
+                // A run still going keeps its LearnDB; no second worker is started.
+                if (BW != null && BW.IsBusy) return;
                 LearnDB.Clear();
                 Run(CircuitSolver.CalcType.Learn);
             }
@@ -152,6 +155,7 @@ namespace XCalc
 
             private void Run(CircuitSolver.CalcType calcType)
             {
+                if (BW != null && BW.IsBusy) return;
                 BW = new System.ComponentModel.BackgroundWorker();
                 BW.ProgressChanged += BW_ProgressChanged;
                 BW.WorkerReportsProgress = true;
@@ -187,6 +191,8 @@ namespace XCalc
             /// </summary>
             private void BW_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
             {
+                // A run that fails leaves no solution, so the last run's is not applied again.
+                solution = null;
                 if (TARGET != null && DRIVER != null)
                 {
                     TransferFunction RES;

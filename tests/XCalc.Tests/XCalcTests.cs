@@ -87,6 +87,11 @@ namespace XCalc.Tests
             };
             Assert.Equal(images.Select(i => Math.Round(i.DistanceTo(m), 9)).OrderBy(d => d), reflections.Select(r => Math.Round(r.Distance, 9)).OrderBy(d => d));
             Assert.Equal(0, reflections[0].Degree);
+            // The distinct search to the first order finds each of the same paths once.
+            Assert.Equal(images.Select(i => Math.Round(i.DistanceTo(m), 9)).OrderBy(d => d), room.Reflections(2, Room.CalcType.RecursiveDistinct).Select(r => Math.Round(r.Distance, 9)).OrderBy(d => d));
+            // Each source given keeps itself and gets its floor image.
+            var floor = room.Reflections(Room.ReflectionsSource.Floor, reflections.Take(2).ToList());
+            Assert.Equal(new[] { 0, 1, reflections[1].Degree, reflections[1].Degree + 1 }, floor.Select(r => r.Degree));
 
             var gain = room.BoundaryGain(new[] { 0.01, 20000 }).Response;
             Assert.Equal(8, gain[0].Real, 3);

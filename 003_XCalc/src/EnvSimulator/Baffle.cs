@@ -155,11 +155,12 @@ namespace XCalc.EnvSimulator
             for (int f = 0; f < sum.Length; f++)
             {
                 // x is the edge-to-mic path plus the driver-to-edge distance. For s = 0.11 and b =
-                // 1, x ≈ 1.006 + 0.11 = 1.116, giving a level of about 0.896.
+                // 1, x ≈ 1.006 + 0.11 = 1.116, giving a level of about 0.896. Each ray gets an
+                // equal share of it, as in ModelBaffle.
                 double x = Math.Sqrt(sum[f]* sum[f] + b * b) + sum[f];
                 double level2 = b/x;
                 int t = (int)Math.Round((x - b)/Constants.SoundSpeed* sampleRate, 0, MidpointRounding.ToEven);
-                impulse[t] += level2;
+                impulse[t] += level2 / edges;
             }
 
             return new Impulse { origin = 0, impulse = impulse }.Trim(0.00000001);

@@ -7,15 +7,25 @@ namespace XCalc.EnvSimulator
 {
     class FitRoom
     {
-        public void Fit(Room room, double[] curve, double[] F)
+        /// <summary>
+        /// Returns the best of the randomized rooms; room itself is not changed.
+        /// </summary>
+        public Room Fit(Room room, double[] curve, double[] F)
         {
 
-            new Randomizable<Room>()
+            return new Randomizable<Room>()
             {
                 Data = room,
                 F = F,
                 Reference = curve,
 
+                // A room around the given one, its positions and size moved by up to 10 %.
+                Randomize = (Room r) =>
+                {
+                    Room next = new Room() { Speaker = Room.Rand3D(0, r.Speaker), Microphone = Room.Rand3D(0, r.Microphone), Size = Room.Rand3D(0, r.Size) };
+                    next.buildWalls();
+                    return next;
+                },
 
                 Model = (Room model) =>
                 {
@@ -48,7 +58,7 @@ namespace XCalc.EnvSimulator
             // closer.
             return MathNet.Numerics.Distance.SAD(a, b);
         }
-        public void Process(int steps)
+        public T Process(int steps)
         {
             // Solution stays at its default unless some score falls below this start value.
             double bestScore = 10000000000;
@@ -65,6 +75,7 @@ namespace XCalc.EnvSimulator
                     Solution = data;
                 }
             }
+            return Solution;
         }
     }
 }

@@ -624,8 +624,9 @@ namespace XCalc.EnvSimulator
             });
 
 
+            // The helper appends the images to the list it is given.
             if (calcType == CalcType.RecursiveDistinct)
-                reflections.AddRange(Reflections(reflections, distinct, maxCount));
+                Reflections(reflections, distinct, maxCount);
             else if (calcType == CalcType.RecursiveAllButLast)
             {
                 var previousReflections = reflections.Select(a => a).ToList();
@@ -838,10 +839,9 @@ namespace XCalc.EnvSimulator
 
 
 
-                // With a single wall there are no pairs or corners, so only the first source is
-                // handled and the method returns.
+                // With a single wall there are no pairs or corners, so the next source follows.
                 if (walls.Count == 1)
-                    return newReflections;
+                    continue;
                 HashSet<Tuple<Int32, Int32>> checkPair = new HashSet<Tuple<Int32, Int32>>();
                 for (int i = 0; i < walls.Count; i++)
                 {
