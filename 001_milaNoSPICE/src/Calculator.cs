@@ -668,17 +668,17 @@ namespace milaNo.SPICE
 
             /// <summary>
             /// Returns the voltage Node1 minus Node2 of the given element at each frequency in
-            /// Response, in hertz. Each entry k uses s = j*2*pi*f and frequency index k, so any
+            /// Freq, in hertz. Each entry k uses s = j*2*pi*f and frequency index k, so any
             /// measured Impedance or Response array is read at the same index and must be at least
-            /// as long as Response.
+            /// as long as Freq.
             /// </summary>
-            public System.Numerics.Complex[] SolveFor(Element element, double[] Response)
+            public System.Numerics.Complex[] SolveFor(Element element, double[] Freq)
             {
-                int size = Response.Length;
-                System.Numerics.Complex[] S = new System.Numerics.Complex[size];
+                int size = Freq.Length;
+                System.Numerics.Complex[] voltages = new System.Numerics.Complex[size];
                 for (int k = 0; k < size; k++)
                 {
-                    System.Numerics.Complex s = new System.Numerics.Complex(0,2*Math.PI*Response[k]);
+                    System.Numerics.Complex s = new System.Numerics.Complex(0,2*Math.PI*Freq[k]);
                     
                     for (int i = 0; i < numNode + VSource.Length + OSource.Length; i++)
                     {
@@ -706,17 +706,17 @@ namespace milaNo.SPICE
                     v1 = (element.Node1 == 0 ? 0 : x[element.Node1 - 1]);
                     v2 = (element.Node2 == 0 ? 0 : x[element.Node2 - 1]);
 
-                    S[k] = v1 - v2;
+                    voltages[k] = v1 - v2;
                 }
 
                 if (element.hasResponse)
                 {
                     // A measured response is applied by multiplying each computed voltage by the
                     // matching response sample. Zip stops at the shorter of the two arrays, so the
-                    // result may be shorter than Response.
-                    return S.Zip(element.Response, (a,b) => a*b).ToArray();
+                    // result may be shorter than Freq.
+                    return voltages.Zip(element.Response, (a,b) => a*b).ToArray();
                 }
-                return S;
+                return voltages;
             }
         }
     }

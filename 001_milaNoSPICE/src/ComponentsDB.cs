@@ -41,12 +41,12 @@ namespace milaNo.SPICE
         /// <summary>
         /// Draws uniformly from the table of the given type. Any other designator returns 0.
         /// </summary>
-        public static double Randomize(Random R, char D)
+        public static double Randomize(Random RNG, char Designator)
         {
 
-            if (D == 'R') return DBR[R.Next(DBR_L)];
-            if (D == 'L') return DBL[R.Next(DBL_L)];
-            if (D == 'C') return DBC[R.Next(DBC_L)];
+            if (Designator == 'R') return DBR[RNG.Next(DBR_L)];
+            if (Designator == 'L') return DBL[RNG.Next(DBL_L)];
+            if (Designator == 'C') return DBC[RNG.Next(DBC_L)];
             return 0;
         }
 
@@ -75,13 +75,12 @@ namespace milaNo.SPICE
             // Each series value is scaled by 1, 10 and 100 and divided by 10, so the table runs
             // from 0.1 to 82 within three decades.
             double[] decades = new double[] { 1, 10, 100 };
-            string[] STR_E24 = "10,12,15,18,22,27,33,39,47,56,68,82".Split(',');
-            // Only the twelve E12 steps are listed; dividing by 10 gives 1.0 to 8.2, e.g. "47"
-            // becomes 4.7.
-            double[] E24 = STR_E24.Select(a => double.Parse(a) / 10).ToArray();
+            string[] STR_E12 = "10,12,15,18,22,27,33,39,47,56,68,82".Split(',');
+            // The twelve E12 steps; dividing by 10 gives 1.0 to 8.2, e.g. "47" becomes 4.7.
+            double[] E12 = STR_E12.Select(a => double.Parse(a) / 10).ToArray();
             // A Join with constant keys on both sides forms the full cross product: 12 values
             // times 3 decades gives 36 values.
-            double[] values = E24
+            double[] values = E12
                                 .Join(decades
                                     , v => 1
                                     , m => 1
@@ -92,7 +91,7 @@ namespace milaNo.SPICE
 
 
             // A single part; its cost equals its value.
-            var comps1 = values
+            var singles = values
                             .Select(a => new ComponentExpression()
                             {
                                 Value = a,
@@ -105,7 +104,7 @@ namespace milaNo.SPICE
 
             // Every ordered pair in parallel, a*b/(a+b); e.g. 10 and 10 give 5. Pairs appear twice
             // in either order, and DistinctBy drops the repeats later.
-            var comps2 = values
+            var parallelPairs = values
                             .Join(values
                             , a => 1
                             , b => 1
@@ -113,7 +112,7 @@ namespace milaNo.SPICE
                             );
 
             // Every ordered pair in series, a+b.
-            var comps3 = values
+            var seriesPairs = values
                             .Join(values
                             , a => 1
                             , b => 1
@@ -121,7 +120,7 @@ namespace milaNo.SPICE
                             );
             // Pairs for capacitors: values add as in parallel capacitors, but the expression is
             // written with "|".
-            var comps4 = values
+            var capacitorPairs = values
                             .Join(values
                             , a => 1
                             , b => 1
@@ -134,9 +133,9 @@ namespace milaNo.SPICE
 
             // Duplicates are removed by value rounded to two decimals, keeping the first one seen,
             // so single parts win over pairs, and series pairs win over parallel pairs.
-            DB.Add("R", new List<ComponentExpression>(comps1.Union(comps3).Union(comps2).DistinctBy(a => $"{a.Value:0.##}")).ToList());
-            DB.Add("L", new List<ComponentExpression>(comps1).ToList());
-            DB.Add("C", new List<ComponentExpression>(comps1.Union(comps4).DistinctBy(a => $"{a.Value:0.##}")).ToList());
+            DB.Add("R", new List<ComponentExpression>(singles.Union(seriesPairs).Union(parallelPairs).DistinctBy(a => $"{a.Value:0.##}")));
+            DB.Add("L", new List<ComponentExpression>(singles));
+            DB.Add("C", new List<ComponentExpression>(singles.Union(capacitorPairs).DistinctBy(a => $"{a.Value:0.##}")));
             
 
             DBR = DB["R"].Select(a => a.Value).ToArray();

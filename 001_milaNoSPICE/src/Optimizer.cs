@@ -58,7 +58,7 @@ namespace milaNo.SPICE
         /// Relative error per point. Points whose reference magnitude is 0.0001 or less are skipped
         /// but still counted in the divisor.
         /// </summary>
-        public double CompareResults2(Complex[] Reference, Complex[] Compare)
+        public double CompareResultsRelative(Complex[] Reference, Complex[] Compare)
         {
             double result = 0;
             for (int i = 0; i < Reference.Length; i++)
@@ -73,7 +73,7 @@ namespace milaNo.SPICE
         /// <summary>
         /// Absolute difference in log10 magnitude; a zero magnitude in Compare gives infinity.
         /// </summary>
-        public double CompareResults3(Complex[] Reference, Complex[] Compare)
+        public double CompareResultsLog(Complex[] Reference, Complex[] Compare)
         {
             double result = 0;
             for (int i = 0; i < Reference.Length; i++)

@@ -7,8 +7,8 @@ namespace milaNo.SPICE
     {
         public override void Parse(IEnumerable<string> netList)
         {
-            var nets = new Dictionary<string, ParseElement>();
-            var NETS = new List<string>();
+            var parts = new Dictionary<string, ParseElement>();
+            var netNames = new List<string>();
 
             bool parsePart = false;
             bool parseNets = false;
@@ -35,7 +35,7 @@ namespace milaNo.SPICE
                     // rejects duplicate keys.
                     if (parsePart && line[0] != '*')
                     {
-                        nets.Add(line.Split('\t')[0], new ParseElement()
+                        parts.Add(line.Split('\t')[0], new ParseElement()
                         {
                             Designator = line.Split('\t')[0],
                             Value = line.Split('\t')[1],
@@ -51,9 +51,9 @@ namespace milaNo.SPICE
                         if (line.StartsWith("*SIGNAL*"))
                         {
                             // Each *SIGNAL* line opens a new net; its index is its position in
-                            // NETS, so the pins listed after it get index - 1.
+                            // netNames, so the pins listed after it get index - 1.
                             var name = line.Replace("*SIGNAL*", "").Trim();
-                            NETS.Add(name);
+                            netNames.Add(name);
                             index++;
                         }
                         else
@@ -67,14 +67,14 @@ namespace milaNo.SPICE
                                     string device = node.Split('.')[0];
                                     string pin = node.Split('.')[1];
 
-                                    if (nets.ContainsKey(device))
+                                    if (parts.ContainsKey(device))
                                     {
                                         if (pin == "1")
-                                            nets[device].Node1 = index - 1;
+                                            parts[device].Node1 = index - 1;
                                         if (pin == "2")
-                                            nets[device].Node2 = index - 1;
+                                            parts[device].Node2 = index - 1;
                                         if (pin == "3")
-                                            nets[device].Node3 = index - 1;
+                                            parts[device].Node3 = index - 1;
                                     }
                                 }
                             }
@@ -85,37 +85,37 @@ namespace milaNo.SPICE
 
             // Ground must be node 0. The ground net is swapped to index 0, and every pin reference
             // is remapped to match.
-            if (NETS.Contains("0") || NETS.Contains("GND"))
+            if (netNames.Contains("0") || netNames.Contains("GND"))
             {
                 // A net named "0" is ground; else the one named "GND" is.
-                var _dev = NETS.Contains("0") ? NETS.IndexOf("0") : NETS.IndexOf("GND");
+                var ground = netNames.Contains("0") ? netNames.IndexOf("0") : netNames.IndexOf("GND");
 
-                if (_dev != 0)
+                if (ground != 0)
                 {
-                    foreach (var el in nets.Values)
+                    foreach (var el in parts.Values)
                     {
                         // Nodes on ground and nodes on net 0 trade places; pins on neither net
                         // stay unchanged.
-                        if (el.Node1 == _dev) el.Node1 = 0;
-                        else if (el.Node1 == 0) el.Node1 = _dev;
+                        if (el.Node1 == ground) el.Node1 = 0;
+                        else if (el.Node1 == 0) el.Node1 = ground;
 
-                        if (el.Node2 == _dev) el.Node2 = 0;
-                        else if (el.Node2 == 0) el.Node2 = _dev;
+                        if (el.Node2 == ground) el.Node2 = 0;
+                        else if (el.Node2 == 0) el.Node2 = ground;
 
-                        if (el.Node3 == _dev) el.Node3 = 0;
-                        else if (el.Node3 == 0) el.Node3 = _dev;
+                        if (el.Node3 == ground) el.Node3 = 0;
+                        else if (el.Node3 == 0) el.Node3 = ground;
                     }
 
-                    var bak = NETS[0];
-                    NETS[0] = NETS[_dev];
-                    NETS[_dev] = bak;
+                    var bak = netNames[0];
+                    netNames[0] = netNames[ground];
+                    netNames[ground] = bak;
                 }
 
             }
 
 
-            Elements = nets.Select(p => p.Value).ToList();
-            Nets = NETS.ToArray();
+            Elements = parts.Select(p => p.Value).ToList();
+            Nets = netNames.ToArray();
         }
     }
 
