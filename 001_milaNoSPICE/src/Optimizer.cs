@@ -211,8 +211,7 @@ namespace milaNo.SPICE
         {
             var best = double.PositiveInfinity;
             int _bestId = -1;
-            var i = 0;
-            for (i = 0; i < dataLength; i ++)
+            for (var i = 0; i < dataLength; i ++)
             {
                 var comparison = SAD(Reference, DataSource[i + dataOffset].Response);
                 if (comparison < best)
@@ -274,7 +273,6 @@ namespace milaNo.SPICE
                 {
                     for (int i = 0; i < solver.Elements.Length; i++)
                     {
-                        var currentValue = 0.0;
                         // The output element is never changed.
                         if (solver.Elements[i].Designator != solveFor)
                         {
@@ -292,16 +290,6 @@ namespace milaNo.SPICE
                             }
                             else
                             {
-                                if (optimizeType == OptimizeType.Fine)
-                                {
-                                    currentValue = solver.Elements[i]._value;
-                                }
-                                else
-                                {
-                                    currentValue = 0;
-                                }
-
-
                                 var rndValue =
                                     rnd.Randomize(
                                         elementType[i],
@@ -362,7 +350,7 @@ namespace milaNo.SPICE
                 // then 0.128.
                 globalPercent *= settings.DeratePercent;
                 if (optimizeType != OptimizeType.Learn)
-                    baseValues = bestMember.Components.Select(a => a).ToArray();
+                    baseValues = bestMember.Components.ToArray();
             }
 
             if (optimizeType != OptimizeType.Learn)
