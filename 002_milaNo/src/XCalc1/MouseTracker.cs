@@ -38,20 +38,20 @@ namespace XCalc1
 
 
         //X and Y equal to -1 means tracking is stopped and mouse is up
-        public static POINT ShowMousePosition()
+        public static POINT GetMousePosition()
         {
-            POINT Xy = new POINT();
-            Xy.X = -1;
-            Xy.Y = -1;
+            POINT position = new POINT();
+            position.X = -1;
+            position.Y = -1;
             // Virtual key 0x02 is the right mouse button. The high bit means held now (the low bit
             // only tells of a press since the last call); if it is not held the method returns
             // (-1, -1).
             if ((GetAsyncKeyState(0x02) & 0x8000) != 0) // RMB is pressed
             {
-                GetCursorPos(out Xy);
+                GetCursorPos(out position);
             }
 
-            return Xy;
+            return position;
 
         }
 
@@ -65,9 +65,9 @@ namespace XCalc1
             toTrack = true;
 
             //Remember Initial position
-            POINT temp = ShowMousePosition();
-            this.Start_x = temp.X;
-            this.Start_y = temp.Y;
+            POINT start = GetMousePosition();
+            this.Start_x = start.X;
+            this.Start_y = start.Y;
 
             // The loop runs on a worker thread, so MouseMove handlers are called off the UI
             // thread.
@@ -78,7 +78,7 @@ namespace XCalc1
                     {
                         while (this.toTrack)
                         {
-                            POINT p = ShowMousePosition();
+                            POINT p = GetMousePosition();
 
                             if ((p.X != this._x) || (p.Y != this._y))
                             {
@@ -125,11 +125,11 @@ namespace XCalc1
             Matrix m = PresentationSource.FromVisual(Application.Current.MainWindow).CompositionTarget.TransformToDevice;
             // The primary screen size in device-independent units is scaled to pixels, e.g. 1280 ×
             // 1.5 = 1920.
-            double dpiX = SystemParameters.PrimaryScreenWidth * m.M11;
-            double dpiY = SystemParameters.PrimaryScreenHeight * m.M22;
+            double width = SystemParameters.PrimaryScreenWidth * m.M11;
+            double height = SystemParameters.PrimaryScreenHeight * m.M22;
 
 
-            Point ret = new Point(dpiX, dpiY);
+            Point ret = new Point(width, height);
             return ret;
         }
 

@@ -174,12 +174,12 @@ namespace milaNo.UI
         }
 
         /// <summary>
-        /// An impulse for the impulse pane (ChartMode Both), shown from sample origin over ff
-        /// samples.
+        /// An impulse for the impulse pane (ChartMode Both), shown from sample origin over
+        /// samples samples.
         /// </summary>
-        public void SetLayer(string name, Brush stroke, double ff, double[] impulse, int origin)
+        public void SetLayer(string name, Brush stroke, double samples, double[] impulse, int origin)
         {
-            layers[name] = new Layer { Stroke = stroke, Fill = Brushes.Transparent, Impulse = impulse, Origin = origin, Samples = ff };
+            layers[name] = new Layer { Stroke = stroke, Fill = Brushes.Transparent, Impulse = impulse, Origin = origin, Samples = samples };
         }
 
         public void ClearLayer(string name)

@@ -68,7 +68,7 @@ namespace milaNo.UI
 
         EditorModel _DATA;
 
-        private double arrange(Dictionary<string, int> comp, int[] position, int[] angle, int components, bool place)
+        private double arrange(Dictionary<string, int> indexOf, int[] position, int[] angle, int components, bool place)
         {
             // Column width: the canvas is split evenly by the number of components, so position
             // indices map to equal slots across the width.
@@ -78,7 +78,7 @@ namespace milaNo.UI
                 for (int i = 0; i < this.Components.Count; i++)
                 {
                     string comp_name = Components[i].Designator;
-                    int ind = comp[comp_name];
+                    int ind = indexOf[comp_name];
                     double x = stx * position[ind];
 
                     this.Components[i].RotationAngle = angle[ind] * 90;
@@ -91,13 +91,13 @@ namespace milaNo.UI
             int count = 0;
             foreach (NetListNet net in NetList)
             {
-                int indfrom = comp[net.From.Component.Designator];
-                int indto = comp[net.To.Component.Designator];
+                int indfrom = indexOf[net.From.Component.Designator];
+                int indto = indexOf[net.To.Component.Designator];
                 // Scores from candidate positions without moving any control, so the same
                 // coordinates as the placing loop above must be rebuilt here: column index times
                 // stx, top 70 when horizontal and 20 when vertical.
-                PointFlow p_from = ElementPinPos2(new Point(stx * position[indfrom], (angle[indfrom] == 1 || angle[indfrom] == 3) ? 70 : 20), angle[indfrom] * 90, net.From.Pin);
-                PointFlow p_to = ElementPinPos2(new Point(stx * position[indto], (angle[indto] == 1 || angle[indto] == 3) ? 70 : 20), angle[indto] * 90, net.To.Pin);
+                PointFlow p_from = CandidatePinPos(new Point(stx * position[indfrom], (angle[indfrom] == 1 || angle[indfrom] == 3) ? 70 : 20), angle[indfrom] * 90, net.From.Pin);
+                PointFlow p_to = CandidatePinPos(new Point(stx * position[indto], (angle[indto] == 1 || angle[indto] == 3) ? 70 : 20), angle[indto] * 90, net.To.Pin);
 
                 if (angle[indfrom] == 1 || angle[indfrom] == 3)
                 {
@@ -134,22 +134,22 @@ namespace milaNo.UI
             // count - 1 of them, which holds only when there is one S and one V.
             string[] comp_names = this.Components.Select(a => a.Designator).Where(a => !a.StartsWith("S") && !a.StartsWith("V")).ToArray();
 
-            Dictionary<string, int> temp = new Dictionary<string, int>();
+            Dictionary<string, int> indexOf = new Dictionary<string, int>();
 
             for (int i = 0; i < comp_names.Length; i++)
             {
-                temp.Add(comp_names[i], i);
+                indexOf.Add(comp_names[i], i);
             }
 
             // First() throws when there is no V (or below, no S) component. A second V or S is
-            // left out of temp, and arrange then fails its lookup for it.
-            temp.Add(this.Components.Select(a => a.Designator).Where(a => a.StartsWith("V")).First(), count - 1);
-            temp.Add(this.Components.Select(a => a.Designator).Where(a => a.StartsWith("S")).First(), count);
+            // left out of indexOf, and arrange then fails its lookup for it.
+            indexOf.Add(this.Components.Select(a => a.Designator).Where(a => a.StartsWith("V")).First(), count - 1);
+            indexOf.Add(this.Components.Select(a => a.Designator).Where(a => a.StartsWith("S")).First(), count);
 
 
             // The fixed V and S components are both given quarter-turn 1 and positions count - 1
             // and count; these are appended after the permuted entries so their indices match
-            // temp.
+            // indexOf.
             int[] res_rot = new int[] { 1, 1 };
             int[] res_pos = new int[] { 0, count };
 
@@ -172,7 +172,7 @@ namespace milaNo.UI
                         // slot 0 is left empty.
                         int[] curpos = rp.Select(a => a + 1).Concat(res_pos).ToArray();
                         int[] currot = rr.Select(a => a).Concat(res_rot).ToArray();
-                        double dist = arrange(temp, curpos, currot, count, false);
+                        double dist = arrange(indexOf, curpos, currot, count, false);
 
                         // Strict comparison keeps the first candidate found when scores tie.
                         if (bestdist > dist)
@@ -186,15 +186,15 @@ namespace milaNo.UI
 
             // Only the winning layout is applied to the controls; scoring calls pass place =
             // false.
-            arrange(temp, bestpos, bestrot, count, true);
+            arrange(indexOf, bestpos, bestrot, count, true);
 
             DrawNets();
         }
 
-        private PointFlow ElementPinPos2(Point pos, int rot, int Pin)
+        private PointFlow CandidatePinPos(Point pos, int rot, int Pin)
         {
-            double x = 15;
-            double y = 55;
+            double y = 15;
+            double x = 55;
 
             double dch = 55;
             double dcv = 15;
@@ -205,8 +205,8 @@ namespace milaNo.UI
                 {
                     case 0:
                         {
-                            y = 5;
-                            x = 15;
+                            x = 5;
+                            y = 15;
                             dch = -30;
                             dcv = 0;
 
@@ -214,8 +214,8 @@ namespace milaNo.UI
                         }
                     case 90:
                         {
-                            y = 30;
-                            x = -10;
+                            x = 30;
+                            y = -10;
                             dch = 0;
                             dcv = -30;
 
@@ -223,8 +223,8 @@ namespace milaNo.UI
                         }
                     case 180:
                         {
-                            y = 55;
-                            x = 15;
+                            x = 55;
+                            y = 15;
                             dch = 30;
                             dcv = 0;
 
@@ -232,8 +232,8 @@ namespace milaNo.UI
                         }
                     case 270:
                         {
-                            y = 30;
-                            x = 40;
+                            x = 30;
+                            y = 40;
                             dch = 0;
                             dcv = 30;
                             break;
@@ -247,8 +247,8 @@ namespace milaNo.UI
                 {
                     case 0:
                         {
-                            y = 55;
-                            x = 15;
+                            x = 55;
+                            y = 15;
                             dch = 30;
                             dcv = 0;
 
@@ -256,8 +256,8 @@ namespace milaNo.UI
                         }
                     case 90:
                         {
-                            y = 30;
-                            x = 40;
+                            x = 30;
+                            y = 40;
                             dch = 0;
                             dcv = 30;
 
@@ -265,8 +265,8 @@ namespace milaNo.UI
                         }
                     case 180:
                         {
-                            y = 5;
-                            x = 15;
+                            x = 5;
+                            y = 15;
                             dch = -30;
                             dcv = 0;
 
@@ -274,8 +274,8 @@ namespace milaNo.UI
                         }
                     case 270:
                         {
-                            y = 30;
-                            x = -10;
+                            x = 30;
+                            y = -10;
                             dch = 0;
                             dcv = -30;
                             break;
@@ -283,15 +283,13 @@ namespace milaNo.UI
                 }
             }
 
-            // Here x and y swap roles: x gathers the vertical offset from pos.Y and y the
-            // horizontal offset from pos.X, then they are swapped back when the Point is built.
             // Example: pin 1 at rot 0 from (100,20) gives Position (105,35).
-            x = pos.Y + x;
-            y = pos.X + y;
+            y = pos.Y + y;
+            x = pos.X + x;
 
             return new PointFlow()
             {
-                Position = new Point(y, x),
+                Position = new Point(x, y),
                 Direction = new Point(dch, dcv)
             };
         }
@@ -762,7 +760,7 @@ namespace milaNo.UI
             }
             Res.AppendLine("");
 
-            int nignum = 1;
+            int signalNumber = 1;
 
             Res.AppendLine("*NET*");
             foreach (List<string> merge in HowToMerge)
@@ -775,8 +773,8 @@ namespace milaNo.UI
                 }
                 else
                 {
-                    Res.AppendLine("*SIGNAL* N0" + nignum.ToString());
-                    nignum += 1;
+                    Res.AppendLine("*SIGNAL* N0" + signalNumber.ToString());
+                    signalNumber += 1;
                 }
                 // Ground pins are not listed. Aggregate throws when the net holds only ground
                 // pins.
@@ -985,7 +983,7 @@ namespace milaNo.UI
                 }
             }
 
-            // The extra 5 pixels shift pins down relative to the offsets used by ElementPinPos2,
+            // The extra 5 pixels shift pins down relative to the offsets used by CandidatePinPos,
             // so drawn wires and scored wires differ slightly.
             y = (double)((FrameworkElement)element).GetValue(Canvas.TopProperty) + y + 5;
             x = (double)((FrameworkElement)element).GetValue(Canvas.LeftProperty) + x;

@@ -48,7 +48,7 @@ namespace milaNo.UI
             get { return (bool)GetValue(HasLegsProperty); }
             // Only this setter re-applies the legs. Setting HasLegsProperty directly leaves the
             // strokes as they are until the next RefreshComponent.
-            set { SetValue(HasLegsProperty, value); ShowSomeLegs(); }
+            set { SetValue(HasLegsProperty, value); RefreshLegs(); }
         }
 
 
@@ -191,18 +191,18 @@ namespace milaNo.UI
             return base.ToString();
         }
 
-        public void ShowSomeLegs()
+        public void RefreshLegs()
         {
-            foreach (var old_canvas in base_canvas.Children)
+            foreach (var child in base_canvas.Children)
             {
-                if (old_canvas is Canvas)
+                if (child is Canvas)
                 {
-                    Canvas canvas = (Canvas)old_canvas;
+                    Canvas canvas = (Canvas)child;
 
-                    foreach(var old_line in canvas.Children)
-                        if (old_line is Line)
+                    foreach(var item in canvas.Children)
+                        if (item is Line)
                         {
-                            Line line = (Line)old_line;
+                            Line line = (Line)item;
 
                             // Legs are the Line children with Canvas.Left 5 and thickness 1. A
                             // transparent stroke hides them without changing the layout.
@@ -379,7 +379,7 @@ namespace milaNo.UI
 
             
             // Show legs or not
-            ShowSomeLegs();
+            RefreshLegs();
             
 
         }
