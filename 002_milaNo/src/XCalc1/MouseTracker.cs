@@ -129,8 +129,7 @@ namespace XCalc1
             double height = SystemParameters.PrimaryScreenHeight * m.M22;
 
 
-            Point ret = new Point(width, height);
-            return ret;
+            return new Point(width, height);
         }
 
         public event EventHandler<Point> MouseMove;

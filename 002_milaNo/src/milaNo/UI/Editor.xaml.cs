@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -171,15 +170,15 @@ namespace milaNo.UI
                         // Free parts take slots 1..count-1 (permutation values shifted by one), so
                         // slot 0 is left empty.
                         int[] curpos = rp.Select(a => a + 1).Concat(res_pos).ToArray();
-                        int[] currot = rr.Select(a => a).Concat(res_rot).ToArray();
+                        int[] currot = rr.Concat(res_rot).ToArray();
                         double dist = arrange(indexOf, curpos, currot, count, false);
 
                         // Strict comparison keeps the first candidate found when scores tie.
                         if (bestdist > dist)
                         {
                             bestdist = dist;
-                            bestrot = currot.Select(a => a).ToArray();
-                            bestpos = curpos.Select(a => a).ToArray();
+                            bestrot = currot.ToArray();
+                            bestpos = curpos.ToArray();
                         }
                     }
                 }
@@ -356,8 +355,8 @@ namespace milaNo.UI
             if (this.currentPathFigure == null)
                 return;
 
-            ((LineSegment)this.myPathGeometry.Figures[0].Segments[1]).Point = e.GetPosition((IInputElement)this.canvas);
-            this.CurrentMousePos = e.GetPosition((IInputElement)this.canvas);
+            ((LineSegment)this.myPathGeometry.Figures[0].Segments[1]).Point = e.GetPosition(this.canvas);
+            this.CurrentMousePos = e.GetPosition(this.canvas);
         }
 
         private void EleComponent_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -985,8 +984,8 @@ namespace milaNo.UI
 
             // The extra 5 pixels shift pins down relative to the offsets used by CandidatePinPos,
             // so drawn wires and scored wires differ slightly.
-            y = (double)((FrameworkElement)element).GetValue(Canvas.TopProperty) + y + 5;
-            x = (double)((FrameworkElement)element).GetValue(Canvas.LeftProperty) + x;
+            y = (double)t.GetValue(Canvas.TopProperty) + y + 5;
+            x = (double)t.GetValue(Canvas.LeftProperty) + x;
 
             return new PointFlow()
             {
@@ -1009,7 +1008,7 @@ namespace milaNo.UI
                         To = new ElementPin() { Component = (EleComponent)sender, Pin = Pin }
                     });
                 fromPin = null;
-                ((IList)this.myPathGeometry.Figures).Clear();
+                this.myPathGeometry.Figures.Clear();
                 DrawNets();
                 SaveState(ChangeType.NetList);
             }
