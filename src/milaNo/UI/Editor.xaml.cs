@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Text;
 using System.Xml.Serialization;
-using XCalc1;
 using WPF.JoshSmith.Controls;
 using milaNo.Tools;
 

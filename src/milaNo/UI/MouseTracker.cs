@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
 
-namespace XCalc1
+namespace milaNo.UI
 {
     public class MouseTracker
     {
