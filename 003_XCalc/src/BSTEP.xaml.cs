@@ -152,8 +152,8 @@ namespace XCalc
         private Impulse impDrv;
         private Impulse impDrv_Gated;
 
-        private double ffs = 400;
-        private double filll = 5000;
+        private double impulseSamples = 400;
+        private double referenceLowPass = 5000;
 
         private Impulse impR;
         private Impulse impD;
@@ -172,8 +172,8 @@ namespace XCalc
         /// </summary>
         public void SetUI(Room room)
         {
-            MicBox.DataContext = Room.CNV(room.Microphone);
-            RoomBox.DataContext = Room.CNV(room.Size);
+            MicBox.DataContext = Room.ToMediaPoint3D(room.Microphone);
+            RoomBox.DataContext = Room.ToMediaPoint3D(room.Size);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace XCalc
         {
             // Until a room is selected there are no impulses to weight.
             if (impR == null) return;
-            double ff = ffs;
+            double ff = impulseSamples;
 
             Impulse ir = (impR * a + impD * b + impBaffle * c);
             // Sample 0 is forced to 1 after summing, so the direct impulse stays at unit height
@@ -233,9 +233,9 @@ namespace XCalc
 
             // The shift is 200 samples per unit of e; for example, e = 0.5 moves the origin by 100
             // samples.
-            Impulse tott = imp.Multiply(d).ShiftOrigin((int)(200*e));
+            Impulse total = imp.Multiply(d).ShiftOrigin((int)(200*e));
             
-            api.SetLayer("tott", Brushes.Blue, ff, tott.impulse, tott.origin);
+            api.SetLayer("tott", Brushes.Blue, ff, total.impulse, total.origin);
 
             api.Refresh();
         }
@@ -247,7 +247,7 @@ namespace XCalc
         /// </summary>
         public void SetImpulse(string path, string f)
         {
-            double ff = ffs;
+            double ff = impulseSamples;
             double dist = (CurrentRoom.Speaker - CurrentRoom.Microphone).Length;
 
             if (File.Exists(path + "i" + f + ".txt")) impRef = Impulse.Load(path + "i" + f + ".txt", 1E-08).Normalize().Trim(0.01);
@@ -261,7 +261,7 @@ namespace XCalc
             impBaffle = b.ModelBaffleImpulse(30, dist).Normalize().Trim(0.0001);
 
             if (impRef == null) return;
-            impRef = impRef.LowPass(filll);
+            impRef = impRef.LowPass(referenceLowPass);
 
             // decd is the gated direct part of the high-passed reference. non is the reference
             // with decd deconvolved out, and dif is the reference with non deconvolved out.
@@ -372,7 +372,7 @@ namespace XCalc
 
             // The window covers bins from start up to but not including stop, that is, frequencies
             // above 50 Hz and at most 1000 Hz.
-            double[] roomesponse = this.roomResponse.Magnitude.Skip(start).Take(stop - start).ToArray();
+            double[] roomMagnitude = this.roomResponse.Magnitude.Skip(start).Take(stop - start).ToArray();
             ConcurrentBag<Tuple<double, double, double, double>> results = new ConcurrentBag<Tuple<double, double, double, double>>();
 
             Parallel.For(0, 10, t =>
@@ -388,7 +388,7 @@ namespace XCalc
 
                     // pre is added to the magnitude values as a level offset, which is why
                     // LoadRoom converts the result from dB.
-                    double rank = MathNet.Numerics.Distance.SAD((((1 + refl * refReflection + diff * refDiffuse) * nearfield*baffleStep).Magnitude.Skip(start).Take(stop - start).ToArray()).Select(h => h + pre).ToArray(), roomesponse);
+                    double rank = MathNet.Numerics.Distance.SAD((((1 + refl * refReflection + diff * refDiffuse) * nearfield*baffleStep).Magnitude.Skip(start).Take(stop - start).ToArray()).Select(h => h + pre).ToArray(), roomMagnitude);
                     if (rank < current.Item1) current = new Tuple<double, double, double, double>(rank, refl, diff, pre);
                 }
 

@@ -70,10 +70,10 @@ namespace XCalc
 
                 // The first element whose designator starts with "S" is taken as the driver and
                 // receives the measured data.
-                var SIM1 = Solvers[i].Elements.Where(a => a.Designator.StartsWith("S")).First();
+                var driver = Solvers[i].Elements.Where(a => a.Designator.StartsWith("S")).First();
 
-                if (DriverImpedance != null) SIM1.SetImpedance(DriverImpedance);
-                if (DriverResponse  != null) SIM1.SetResponse(DriverResponse);
+                if (DriverImpedance != null) driver.SetImpedance(DriverImpedance);
+                if (DriverResponse  != null) driver.SetResponse(DriverResponse);
 
                 Solvers[i].PrepareSolver();
                 Solvers[i].RebuildStaticMatrix();
@@ -108,30 +108,30 @@ namespace XCalc
         {
             double[] freq = milaNo.SPICE.Sequences.FreqDisplay;
 
-            milaNo.SPICE.Calculator.Solver S2 =
+            milaNo.SPICE.Calculator.Solver solver =
                     new milaNo.SPICE.Calculator.Solver(NetList.Split(("\r\n").ToCharArray()), milaNo.SPICE.NetListFormat.PADS);
 
-            var SIM2 = S2.Elements.Where(a => a.Designator.StartsWith("S")).First();
+            var driver = solver.Elements.Where(a => a.Designator.StartsWith("S")).First();
 
-            if (DriverImpedance != null) SIM2.SetImpedance(DriverImpedance);
-            if (DriverResponse != null) SIM2.SetResponse(DriverResponse);
+            if (DriverImpedance != null) driver.SetImpedance(DriverImpedance);
+            if (DriverResponse != null) driver.SetResponse(DriverResponse);
 
-            S2.PrepareSolver();
-            S2.RebuildStaticMatrix();
+            solver.PrepareSolver();
+            solver.RebuildStaticMatrix();
             // Driver response is taken before the netlist is altered below.
-            Complex[] UR1 = S2.SolveFor(SIM2, freq);
+            Complex[] UR1 = solver.SolveFor(driver, freq);
 
-            var VS = S2.NetList.Where(a => a.Designator.StartsWith("V")).First();
+            var VS = solver.NetList.Where(a => a.Designator.StartsWith("V")).First();
             // Inserts a 0.01 Ω sense resistor in series with the first "V" source, so the current
             // drawn from the source can be read from the voltage across it.
-            S2.ElementInsert(new milaNo.SPICE.Calculator.Element(new ParseElement() { Designator = "R99", Value = "0.01" }), VS, milaNo.SPICE.Calculator.Solver.ElementInsertType.Series);
-            var R99 = S2.Elements.Where(a => a.Designator.StartsWith("R99")).First();
+            solver.ElementInsert(new milaNo.SPICE.Calculator.Element(new ParseElement() { Designator = "R99", Value = "0.01" }), VS, milaNo.SPICE.Calculator.Solver.ElementInsertType.Series);
+            var R99 = solver.Elements.Where(a => a.Designator.StartsWith("R99")).First();
 
-            S2.PrepareSolver();
+            solver.PrepareSolver();
 
-            S2.RebuildStaticMatrix();
+            solver.RebuildStaticMatrix();
 
-            Complex[] UR2 = S2.SolveFor(R99, freq);
+            Complex[] UR2 = solver.SolveFor(R99, freq);
 
             return new SimulatorResponse()
             {

@@ -161,13 +161,13 @@ namespace XCalc
             // the Drivers tab gives them.
             D1 = d1; 
             DD1 = new DriverImport(name.Split('+')[0], D1);
-            D1.OutputChanged += D1_OutputChanged;
+            D1.OutputChanged += Drivers_OutputChanged;
             this.GB2.DataContext = D1.Settings;
             this.GB2.Header = D1.Name;
 
             D2 = d2; 
             DD2 = new DriverImport(name.Split('+')[1], D2);
-            D2.OutputChanged += D1_OutputChanged;
+            D2.OutputChanged += Drivers_OutputChanged;
             this.GB1.DataContext = D2.Settings;
             this.GB1.Header = D2.Name;
 
@@ -188,10 +188,10 @@ namespace XCalc
             // processed the same way as the driver they are compared against. These settings are
             // copied only when ChangeReference runs.
             DREF1 = new DriverImport.DriverImportModel() { Settings = new DriverImport.DriverImportSettings() { FR_File = DATA.File_Direct, FR_Smoothing = D1.Settings.FR_Smoothing, FR_Phase_File = D1.Settings.FR_Phase_File, FR_Smooth_Complex = D1.Settings.FR_Smooth_Complex, FR_Smooth_Power = D1.Settings.FR_Smooth_Power } };
-            DREF1.OutputChanged += D1_OutputChanged;
+            DREF1.OutputChanged += Drivers_OutputChanged;
 
             DREF2 = new DriverImport.DriverImportModel() { Settings = new DriverImport.DriverImportSettings() { FR_File = DATA.File_Reverse, FR_Smoothing = D1.Settings.FR_Smoothing, FR_Phase_File = D1.Settings.FR_Phase_File, FR_Smooth_Complex = D1.Settings.FR_Smooth_Complex, FR_Smooth_Power = D1.Settings.FR_Smooth_Power } };
-            DREF2.OutputChanged += D1_OutputChanged;
+            DREF2.OutputChanged += Drivers_OutputChanged;
 
             DDREF1 = new DriverImport("DREF1", DREF1);
             DDREF2 = new DriverImport("DREF2", DREF2);
@@ -272,7 +272,7 @@ namespace XCalc
         /// IMP_Display change first rebuilds the high-pass so the next redraw uses the new
         /// impedance.
         /// </summary>
-        private void D1_OutputChanged(object sender, PropertyChangedEventArgs e)
+        private void Drivers_OutputChanged(object sender, PropertyChangedEventArgs e)
         {
             if (D1.FR_Display == null)
                 return;
@@ -428,7 +428,7 @@ namespace XCalc
                     -100,
                     100,
                     new ParallelOptions { MaxDegreeOfParallelism = 1 },
-                    ms =>
+                    mm =>
                     {
                         Result res = new Result(); res.Distance = 1e9;
 
@@ -439,11 +439,11 @@ namespace XCalc
                                 {
                                     double AMP_RE = Math.Pow(10, (20 * Math.Log10(a.Magnitude) + db) / 20d);
                                     // Per-frequency phase for the trial delay:
-                                    // 2π·(ms/1000)/(SoundSpeed/f), so ms is a path offset in
-                                    // millimetres, not milliseconds. With a sound speed near 343
+                                    // 2π·(mm/1000)/(SoundSpeed/f), mm being a path offset in
+                                    // millimetres. With a sound speed near 343
                                     // m/s, 100 mm at 1 kHz adds about 2π·0.1/0.343 ≈ 1.83 rad. The
                                     // π term flips polarity only when k is 0.
-                                    double PH_RE = a.Phase + 2 * Math.PI * ((double)ms / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k == 0 ? 1 : 0);
+                                    double PH_RE = a.Phase + 2 * Math.PI * ((double)mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k == 0 ? 1 : 0);
                                     return Complex.FromPolarCoordinates(AMP_RE, PH_RE);
                                 }
                                 ).ToArray()
@@ -459,7 +459,7 @@ namespace XCalc
                                     // PR1 always have opposite polarity.
                                     return Complex.FromPolarCoordinates(
                                         Math.Pow(10, (20 * Math.Log10(a.Magnitude) + db) / 20d),
-                                        a.Phase + 2 * Math.PI * ((double)ms / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k==1?1:0));
+                                        a.Phase + 2 * Math.PI * ((double)mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k==1?1:0));
                                 }
                                 ).ToArray()
                                 );
@@ -475,12 +475,12 @@ namespace XCalc
                         
                             if (d < res.Distance)
                             {
-                                res = new Result() { Distance = d, PH = k, MS = ms, DB = db };
+                                res = new Result() { Distance = d, PH = k, MM = mm, DB = db };
                             }
                         }
-                        // The slot index ms+100 maps -100..99 onto 0..199. Each ms writes only its
+                        // The slot index mm+100 maps -100..99 onto 0..199. Each mm writes only its
                         // own slot.
-                        rr[ms + 100] = new Result() { Distance = res.Distance, PH = res.PH, MS = res.MS, DB = res.DB };
+                        rr[mm + 100] = new Result() { Distance = res.Distance, PH = res.PH, MM = res.MM, DB = res.DB };
                         
                     });
 
@@ -491,7 +491,7 @@ namespace XCalc
                     // win.
                     if (res1.Distance > rr[i].Distance)
                     {
-                        res1 = new Result() { Distance = rr[i].Distance, PH = rr[i].PH, MS = rr[i].MS, DB = rr[i].DB };
+                        res1 = new Result() { Distance = rr[i].Distance, PH = rr[i].PH, MM = rr[i].MM, DB = rr[i].DB };
                     }
                 }
             }
@@ -500,7 +500,7 @@ namespace XCalc
             // refines the previous settings rather than resetting them.
             this.D1.Settings.FR_Offset_DB += res1.DB;
 
-            this.D1.Settings.FR_Offset_MM += res1.MS;
+            this.D1.Settings.FR_Offset_MM += res1.MM;
 
             // PH is 0 when the best match came from pass k=0, the pass where the driver 1
             // candidate had π added. That result is applied by toggling the stored invert flag.
@@ -523,7 +523,7 @@ namespace XCalc
         {
             public double Distance;
             public int PH;
-            public double MS;
+            public double MM;
             public double DB;
         }
     }

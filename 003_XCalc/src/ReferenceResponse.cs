@@ -381,7 +381,7 @@ namespace XCalc
 
                 var amenu = dmenu;
                 dmenu.Items.Add(new TextBlock() { Text = "Add:" });
-                MenuItem aMenu = null;
+                MenuItem categoryMenu = null;
                 string lastCategory = "";
                 string Category = "";
 
@@ -396,26 +396,26 @@ namespace XCalc
 
                         // The grouping relies on descriptions of the same category being
                         // consecutive; a category seen again later gets a second submenu.
-                        if (Category != lastCategory && aMenu != null)
+                        if (Category != lastCategory && categoryMenu != null)
                         {
-                            amenu.Items.Add(aMenu);
-                            aMenu = null;
+                            amenu.Items.Add(categoryMenu);
+                            categoryMenu = null;
                         }
 
-                        if (aMenu == null)
-                            aMenu = new MenuItem() { Header = Category };
+                        if (categoryMenu == null)
+                            categoryMenu = new MenuItem() { Header = Category };
                         // The full description, including its category, is passed as the Add
                         // argument, because GetFilterByDesc looks filters up by it.
-                        aMenu.Items.Add(new MenuItem() { Header = Name, DisplayMemberPath = string.Format("{0}|Add|{1}", d.Name, f) });
+                        categoryMenu.Items.Add(new MenuItem() { Header = Name, DisplayMemberPath = string.Format("{0}|Add|{1}", d.Name, f) });
 
                         lastCategory = Category;
                     }
                     else
                     {
-                        if (aMenu != null)
+                        if (categoryMenu != null)
                         {
-                            amenu.Items.Add(aMenu);
-                            aMenu = null;
+                            amenu.Items.Add(categoryMenu);
+                            categoryMenu = null;
                         }
                         amenu.Items.Add(new MenuItem() { Header = f, DisplayMemberPath = string.Format("{0}|Add|{1}", d.Name, f) });
                     }
@@ -424,10 +424,10 @@ namespace XCalc
 
                 // Flushes the final category group, which the loop only adds when a later entry
                 // differs.
-                if (aMenu != null)
+                if (categoryMenu != null)
                 {
-                    amenu.Items.Add(aMenu);
-                    aMenu = null;
+                    amenu.Items.Add(categoryMenu);
+                    categoryMenu = null;
                 }
 
                 _Editormenu.Items.Add(dmenu);

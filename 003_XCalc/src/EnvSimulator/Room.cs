@@ -19,7 +19,7 @@ namespace XCalc.EnvSimulator
         static public Random R;
         public bool Debug3D = false;
 
-        public d3d D3D;
+        public Debug3DScene DebugScene;
 
         public Point3D SpeakerSize = new Point3D(0.22, 0.35, 0.45);
         public Point2D TweeterBaffle = new Point2D(0.11, 0.37);
@@ -141,12 +141,12 @@ namespace XCalc.EnvSimulator
         {
             // The eight corners of the box from the origin to Size. The corner farthest from the
             // origin is the space diagonal, about 6.66 for the default 4.4 x 4.2 x 2.715 room.
-            List<Point3D> Walls = new List<Point3D>();
+            List<Point3D> corners = new List<Point3D>();
             for (int x = 0; x < 2; x++)
                 for (int y = 0; y < 2; y++)
                     for (int z = 0; z < 2; z++)
-                        Walls.Add(new Point3D(Size.X * x, Size.Y * y, Size.Z * z));
-            double MaxDist = Walls.Select(a => (a - new Point3D(0, 0, 0)).Length).OrderByDescending(a => a).First();
+                        corners.Add(new Point3D(Size.X * x, Size.Y * y, Size.Z * z));
+            double MaxDist = corners.Select(a => (a - new Point3D(0, 0, 0)).Length).OrderByDescending(a => a).First();
             return MaxDist;
         }
 
@@ -298,8 +298,8 @@ namespace XCalc.EnvSimulator
         public Impulse ModelDiffuseImpulse()
         {
             // The ray trace uses 200 random rays with up to 45 bounces per ray.
-            var R = RayTrace_Distance(200, 45);
-            return ModelReflectionImpulse(R.ToArray(), ReflectionType.RayTrace);
+            var reflections = RayTrace_Distance(200, 45);
+            return ModelReflectionImpulse(reflections.ToArray(), ReflectionType.RayTrace);
         }
 
 
@@ -307,14 +307,14 @@ namespace XCalc.EnvSimulator
         {
             // The image method here goes up to order 25. The recursion grows with each order, so
             // this call is costly.
-            var R = Reflections(25, CalcType.RecursiveValidate);
-            return ModelReflectionImpulse(R, ReflectionType.Image);
+            var reflections = Reflections(25, CalcType.RecursiveValidate);
+            return ModelReflectionImpulse(reflections, ReflectionType.Image);
         }
 
         public TransferFunction ModelReflection(double[] F, DistanceEvaluator evaluator)
         {
-            var R = Reflections(5, CalcType.RecursiveValidate);
-            return ModelReflection(F, R, evaluator, ReflectionType.Image);
+            var reflections = Reflections(5, CalcType.RecursiveValidate);
+            return ModelReflection(F, reflections, evaluator, ReflectionType.Image);
         }
         public TransferFunction ModelReflection(double[] F, Reflection[] reflections, DistanceEvaluator evaluator, ReflectionType rtype)
         {
@@ -420,10 +420,10 @@ namespace XCalc.EnvSimulator
             {
 
                 if (Debug3D)
-                    D3D.Models.Add(D3D.Cube(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z), 10));
+                    DebugScene.Models.Add(DebugScene.Cube(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z), 10));
 
                 if (Debug3D)
-                    D3D.Models.Add(D3D.Line(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z),
+                    DebugScene.Models.Add(DebugScene.Line(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z),
                                   new System.Windows.Media.Media3D.Point3D(Speaker.X, Speaker.Y, Speaker.Z), 10));
                 Reflection rObject = new Reflection();
                 rObject.Degree = 1;
@@ -446,20 +446,20 @@ namespace XCalc.EnvSimulator
             // through the hit point is the specular bounce direction.
             Point3D virtualOrigin = wall.P.MirrorAbout(source);
             var vector = virtualOrigin.VectorTo(hit.Position).Normalize().ScaleBy(100);
-            foreach (var Wall in Walls)
+            foreach (var nextWall in Walls)
             {
                 // The wall just hit is skipped, so the ray cannot hit it again at its own starting
                 // point.
-                if (Wall.Side != wall.Side)
+                if (nextWall.Side != wall.Side)
                 {
-                    var r = IsReallyHit(Wall, hit.Position, new Point3D(hit.Position.X + vector.X, hit.Position.Y + vector.Y, hit.Position.Z + vector.Z));
+                    var r = IsReallyHit(nextWall, hit.Position, new Point3D(hit.Position.X + vector.X, hit.Position.Y + vector.Y, hit.Position.Z + vector.Z));
                     if (r != null)
                     {
                         if (Debug3D)
-                            D3D.Models.Add(D3D.Cube(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z), 5));
+                            DebugScene.Models.Add(DebugScene.Cube(new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z), 5));
 
                         if (Debug3D)
-                            D3D.Models.Add(D3D.Line(new System.Windows.Media.Media3D.Point3D(hit.Position.X, hit.Position.Y, hit.Position.Z),
+                            DebugScene.Models.Add(DebugScene.Line(new System.Windows.Media.Media3D.Point3D(hit.Position.X, hit.Position.Y, hit.Position.Z),
                                             new System.Windows.Media.Media3D.Point3D(r.Value.X, r.Value.Y, r.Value.Z), 5));
 
 
@@ -474,7 +474,7 @@ namespace XCalc.EnvSimulator
                             Distance =
                                     (Microphone - r.Value).Length + distance
                                     ,
-                            Walls = hit.Walls.Union(new[] { Wall }).ToList()
+                            Walls = hit.Walls.Union(new[] { nextWall }).ToList()
 
                         };
                         reflections.Add(rObject);
@@ -482,7 +482,7 @@ namespace XCalc.EnvSimulator
                         // Recursion continues while Degree is within maxDepth, so one ray can add
                         // up to about maxDepth + 1 bounces.
                         if (rObject.Degree <= maxDepth)
-                            reflections.AddRange(RayTrace_AddReflection(hit.Position, rObject, Wall, maxDepth));
+                            reflections.AddRange(RayTrace_AddReflection(hit.Position, rObject, nextWall, maxDepth));
 
 
                     }
@@ -553,7 +553,7 @@ namespace XCalc.EnvSimulator
 
 
 
-        private int calcHash(List<Wall> walls, Wall newWall)
+        private int calcSideSetHash(List<Wall> walls, Wall newWall)
         {
             int total = 0;
             foreach (var wall in walls)
@@ -563,7 +563,7 @@ namespace XCalc.EnvSimulator
             return total;
         }
 
-        private int calcHash2(List<Wall> walls, Wall newWall)
+        private int calcSideSequenceHash(List<Wall> walls, Wall newWall)
         {
             int total = 0;
             for (int j = 0; j < walls.Count(); j++)
@@ -719,7 +719,7 @@ namespace XCalc.EnvSimulator
             List<Reflection> reflections = new List<Reflection>();
             foreach (var wall in walls)
             {
-                int hash = calcHash2(reflection.Walls, wall);
+                int hash = calcSideSequenceHash(reflection.Walls, wall);
                 if (!distinct.Contains(hash))
                 {
                     distinct.Add(hash);
@@ -749,20 +749,20 @@ namespace XCalc.EnvSimulator
                 // produced is maxReflections - 1.
                 if (parent.Degree < maxReflections - 1)
                 {
-                    foreach (var Wall in Walls)
+                    foreach (var wall in Walls)
                     {
-                        int totalSum = calcHash(parent.Walls, Wall);
+                        int totalSum = calcSideSetHash(parent.Walls, wall);
                         // A key is skipped if that set of sides was seen before, in any order, or
                         // if any side would appear twice.
                         if (!Distinct.Contains(totalSum) && !totalSum.ToString().Contains('2'))
                         {
                             Distinct.Add(totalSum);
-                            Point3D mirror = Wall.P.MirrorAbout(parent.Position);
+                            Point3D mirror = wall.P.MirrorAbout(parent.Position);
                             Reflection reflection = new Reflection
                             {
                                 Distance = (mirror - Microphone).Length,
                                 Degree = 1 + parent.Degree,
-                                Walls = new List<Wall>(parent.Walls.Union(new[] { Wall }).ToList()),
+                                Walls = new List<Wall>(parent.Walls.Union(new[] { wall }).ToList()),
                                 Position = mirror,
 
                             };
@@ -909,7 +909,7 @@ namespace XCalc.EnvSimulator
 
 
 
-        public static System.Windows.Media.Media3D.Point3D CNV(Point3D P)
+        public static System.Windows.Media.Media3D.Point3D ToMediaPoint3D(Point3D P)
         {
             return new System.Windows.Media.Media3D.Point3D(P.X, P.Y, P.Z);
         }

@@ -8,7 +8,7 @@ namespace XCalc.EnvSimulator
     /// Models while it traces with Debug3D set, for a Viewport3D to show. The room is in metres,
     /// sizes and thicknesses are in centimetres.
     /// </summary>
-    public class d3d
+    public class Debug3DScene
     {
         public Model3DCollection Models = new Model3DCollection();
 
