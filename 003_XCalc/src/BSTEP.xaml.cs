@@ -116,9 +116,7 @@ namespace XCalc
             // This blocks until dismissed and shows the search time in milliseconds.
             MessageBox.Show(sw.ElapsedMilliseconds.ToString());
 
-            var sol = solutions.OrderBy(a => a.Rank).First();
-
-            return sol;
+            return solutions.OrderBy(a => a.Rank).First();
         }
 
         /// <summary>
@@ -216,7 +214,6 @@ namespace XCalc
         {
             // Until a room is selected there are no impulses to weight.
             if (impR == null) return;
-            double ff = impulseSamples;
 
             Impulse ir = (impR * a + impD * b + impBaffle * c);
             // Sample 0 is forced to 1 after summing, so the direct impulse stays at unit height
@@ -224,7 +221,7 @@ namespace XCalc
             ir.impulse[0] = 1;
             ir = ir.HighPass(500);
 
-            api.SetLayer("diffuse", Brushes.Green, ff, ir.impulse, ir.origin);
+            api.SetLayer("diffuse", Brushes.Green, impulseSamples, ir.impulse, ir.origin);
 
             (impBaffle * c).impulse[0] = 1;
 
@@ -235,7 +232,7 @@ namespace XCalc
             // samples.
             Impulse total = imp.Multiply(d).ShiftOrigin((int)(200*e));
             
-            api.SetLayer("tott", Brushes.Blue, ff, total.impulse, total.origin);
+            api.SetLayer("tott", Brushes.Blue, impulseSamples, total.impulse, total.origin);
 
             api.Refresh();
         }
@@ -247,7 +244,6 @@ namespace XCalc
         /// </summary>
         public void SetImpulse(string path, string f)
         {
-            double ff = impulseSamples;
             double dist = (CurrentRoom.Speaker - CurrentRoom.Microphone).Length;
 
             if (File.Exists(path + "i" + f + ".txt")) impRef = Impulse.Load(path + "i" + f + ".txt", 1E-08).Normalize().Trim(0.01);
@@ -271,7 +267,7 @@ namespace XCalc
 
             impDrv = decd.Trim(0.01);
 
-            api.SetLayer("deco2", Brushes.Red, ff, dif.Normalize().Multiply(-10).impulse, dif.origin);
+            api.SetLayer("deco2", Brushes.Red, impulseSamples, dif.Normalize().Multiply(-10).impulse, dif.origin);
             // The gate here is narrower than the 0.5 used for decd.
             impDrv_Gated = impRef.Gate(1, 0.1);
             api.Refresh();

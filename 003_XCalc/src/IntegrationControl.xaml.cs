@@ -404,7 +404,6 @@ namespace XCalc
             // DREF1. The search itself uses both references regardless of this setting.
             DATA.ReversePolarity = false;
             DATA.DirectPolarity = true;
-            Stopwatch sw = new Stopwatch(); sw.Reset();sw.Start();
             // The fit works on the FR_Calc frequency grid. When the capacitor is enabled, driver 1
             // passes through HighPass_Calc, the same high-pass applied on screen. HighPass_Calc is
             // set only by CalcHighPass, so it is null until that has run.
@@ -443,7 +442,7 @@ namespace XCalc
                                     // millimetres. With a sound speed near 343
                                     // m/s, 100 mm at 1 kHz adds about 2π·0.1/0.343 ≈ 1.83 rad. The
                                     // π term flips polarity only when k is 0.
-                                    double PH_RE = a.Phase + 2 * Math.PI * ((double)mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k == 0 ? 1 : 0);
+                                    double PH_RE = a.Phase + 2 * Math.PI * (mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k == 0 ? 1 : 0);
                                     return Complex.FromPolarCoordinates(AMP_RE, PH_RE);
                                 }
                                 ).ToArray()
@@ -459,7 +458,7 @@ namespace XCalc
                                     // PR1 always have opposite polarity.
                                     return Complex.FromPolarCoordinates(
                                         Math.Pow(10, (20 * Math.Log10(a.Magnitude) + db) / 20d),
-                                        a.Phase + 2 * Math.PI * ((double)mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k==1?1:0));
+                                        a.Phase + 2 * Math.PI * (mm / 1000d) / (Constants.SoundSpeed / Sequences.FreqCalc[i]) + Math.PI * (k==1?1:0));
                                 }
                                 ).ToArray()
                                 );
@@ -506,8 +505,6 @@ namespace XCalc
             // candidate had π added. That result is applied by toggling the stored invert flag.
             if (res1.PH == 0)
                 this.D1.Settings.FR_Phase_Invert = !this.D1.Settings.FR_Phase_Invert;
-
-            sw.Stop();
 
 
         }

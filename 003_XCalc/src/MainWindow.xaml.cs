@@ -288,31 +288,28 @@ namespace XCalc
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)
         {
             StackPanel obj = ((Image)e.Source).Parent as StackPanel;
-            var A = (((obj.Children[0] as TextBlock)));
+            var header = obj.Children[0] as TextBlock;
 
             // The tab to close is found by the header text in the template's TextBlock, which is
             // the first child of the StackPanel.
-            vmd.Tabs.Remove(vmd.Tabs.Where(a => a.Header == A.Text).First());
+            vmd.Tabs.Remove(vmd.Tabs.Where(a => a.Header == header.Text).First());
         }
 
 
         private UserControl LoadDriverWindow(String windowName, String windowSub)
         {
-            var DriverWindow = new DriverImport(windowSub, PRJ.Drivers[windowSub]);
-            return DriverWindow;
+            return new DriverImport(windowSub, PRJ.Drivers[windowSub]);
         }
         private UserControl LoadIntegration(String windowName, String windowSub)
         {
             // The sub name is a "First+Second" pair of driver keys, e.g. "Tweeter+Midrange" passes
             // the tweeter and midrange imports.
             var sub = windowSub.Split('+');
-            var Integration = new IntegrationControl(windowSub, PRJ.Integrations[windowSub], PRJ.Drivers[sub[0]], PRJ.Drivers[sub[1]]);
-            return Integration;
+            return new IntegrationControl(windowSub, PRJ.Integrations[windowSub], PRJ.Drivers[sub[0]], PRJ.Drivers[sub[1]]);
         }
         private UserControl LoadSchematicsWindow(String windowName, String windowSub)
         {
-            var SchematicsWindow = new SimulatorControl(windowSub, PRJ.Simulators[windowSub], PRJ);
-            return SchematicsWindow;
+            return new SimulatorControl(windowSub, PRJ.Simulators[windowSub], PRJ);
         }
         /// <summary>
         /// The header is "Name.Sub", or just Name for top-level items. If a tab with that header

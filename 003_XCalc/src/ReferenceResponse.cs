@@ -127,7 +127,6 @@ namespace XCalc
         public void SetLayer(string layerName, LayerType type, Complex[] data)
         {
             var color = Brushes.Pink;
-            var fillcolor = Brushes.Transparent;
 
             switch (type)
             {
@@ -214,14 +213,14 @@ namespace XCalc
                 // Edit moves the filter to the menu position but keeps its Q.
                 if (command == "Edit")
                 {
-                    var f = ((RefFilter)DATA.Drivers.SelectMany(a => a.Filters).Where(a => a.CP == arg1).First());
+                    var f = DATA.Drivers.SelectMany(a => a.Filters).Where(a => a.CP == arg1).First();
                     f.dB = ap.ControlPoints["temp"][0].ToString();
                     f.F = ap.ControlPoints["temp"][1].ToString();
                 }
                 if (command == "Delete")
                 {
-                    var f = ((RefFilter)DATA.Drivers.SelectMany(a => a.Filters).Where(a => a.CP == arg1).First());
-                    var dd = DATA.Drivers.Where(a => a.Filters.Where(b => b.CP == arg1).Count() > 0).First().Filters.Remove(f);
+                    var f = DATA.Drivers.SelectMany(a => a.Filters).Where(a => a.CP == arg1).First();
+                    DATA.Drivers.Where(a => a.Filters.Where(b => b.CP == arg1).Count() > 0).First().Filters.Remove(f);
                     ap.ControlPoints.Remove(arg1);
                 }
 
@@ -379,7 +378,6 @@ namespace XCalc
 
                 dmenu.Items.Add(new Separator());
 
-                var amenu = dmenu;
                 dmenu.Items.Add(new TextBlock() { Text = "Add:" });
                 MenuItem categoryMenu = null;
                 string lastCategory = "";
@@ -398,7 +396,7 @@ namespace XCalc
                         // consecutive; a category seen again later gets a second submenu.
                         if (Category != lastCategory && categoryMenu != null)
                         {
-                            amenu.Items.Add(categoryMenu);
+                            dmenu.Items.Add(categoryMenu);
                             categoryMenu = null;
                         }
 
@@ -414,10 +412,10 @@ namespace XCalc
                     {
                         if (categoryMenu != null)
                         {
-                            amenu.Items.Add(categoryMenu);
+                            dmenu.Items.Add(categoryMenu);
                             categoryMenu = null;
                         }
-                        amenu.Items.Add(new MenuItem() { Header = f, DisplayMemberPath = string.Format("{0}|Add|{1}", d.Name, f) });
+                        dmenu.Items.Add(new MenuItem() { Header = f, DisplayMemberPath = string.Format("{0}|Add|{1}", d.Name, f) });
                     }
 
                 }
@@ -426,7 +424,7 @@ namespace XCalc
                 // differs.
                 if (categoryMenu != null)
                 {
-                    amenu.Items.Add(categoryMenu);
+                    dmenu.Items.Add(categoryMenu);
                     categoryMenu = null;
                 }
 

@@ -146,8 +146,7 @@ namespace XCalc.EnvSimulator
                 for (int y = 0; y < 2; y++)
                     for (int z = 0; z < 2; z++)
                         corners.Add(new Point3D(Size.X * x, Size.Y * y, Size.Z * z));
-            double MaxDist = corners.Select(a => (a - new Point3D(0, 0, 0)).Length).OrderByDescending(a => a).First();
-            return MaxDist;
+            return corners.Select(a => (a - new Point3D(0, 0, 0)).Length).OrderByDescending(a => a).First();
         }
 
         /// <summary>
