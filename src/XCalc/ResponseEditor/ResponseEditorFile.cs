@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace XCalc.ResponeEditor
+namespace XCalc.ResponseEditor
 {
     public partial class ResponseEditorFile : UserControl
     {

@@ -7,7 +7,7 @@ using milaNo.UI;
 using MathNet.Numerics;
 
 using System.Linq;
-using XCalc.ResponeEditor;
+using XCalc.ResponseEditor;
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows;
