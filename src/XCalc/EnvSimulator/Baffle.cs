@@ -101,18 +101,18 @@ namespace XCalc.EnvSimulator
         }
 
         /// <summary>
-        /// Returns one driver-to-edge distance per ray. For example, sources = 4 gives rays at 0°,
+        /// Returns one driver-to-edge distance per ray. For example, rays = 4 gives rays at 0°,
         /// 90°, 180° and 270°. With the default driver, the 0° ray meets the x = 0.22 edge at 0.11
         /// m. An entry stays 0 if no edge is found.
         /// </summary>
-        private double[] Distances(int sources, Driver driver)
+        private double[] Distances(int rays, Driver driver)
         {
 
-            double[] sum = new double[sources];
+            double[] distances = new double[rays];
 
-            for (int i = 0; i < sources; i++)
+            for (int i = 0; i < rays; i++)
             {
-                double angle = i * 2 * Math.PI / sources;
+                double angle = i * 2 * Math.PI / rays;
                 // The 10 m ray is longer than any panel dimension, so from inside the panel it
                 // always reaches the border.
                 Line2D line1 = new Line2D(driver.Position,
@@ -129,7 +129,7 @@ namespace XCalc.EnvSimulator
                         if (Math.Abs(line1.ClosestPointTo(x.Value, mustBeOnSegment: true).DistanceTo(x.Value)) < 0.00000001)
                             if (Math.Abs(edge.L.ClosestPointTo(x.Value, mustBeOnSegment: true).DistanceTo(x.Value)) < 0.00000001)
                             {
-                                    sum[i] = driver.Position.DistanceTo(x.Value);
+                                    distances[i] = driver.Position.DistanceTo(x.Value);
                                     DebugPoint(x.Value);
                                     DebugLine(new Line2D(driver.Position, x.Value));
                             }
@@ -137,13 +137,13 @@ namespace XCalc.EnvSimulator
                 }
             }
 
-            return sum;
+            return distances;
 
         }
 
-        public Impulse ModelBaffleImpulse(int edges, double micDistance)
+        public Impulse ModelBaffleImpulse(int rays, double micDistance)
         {
-            double[] sum = Distances(edges, Drivers[0]);
+            double[] distances = Distances(rays, Drivers[0]);
 
             double b = micDistance;
             double sampleRate = 44100;
@@ -152,33 +152,33 @@ namespace XCalc.EnvSimulator
             Array.Clear(impulse, 0, impulse.Length);
 
             impulse[0] = 1;
-            for (int f = 0; f < sum.Length; f++)
+            for (int f = 0; f < distances.Length; f++)
             {
                 // x is the edge-to-mic path plus the driver-to-edge distance. For s = 0.11 and b =
                 // 1, x ≈ 1.006 + 0.11 = 1.116, giving a level of about 0.896. Each ray gets an
                 // equal share of it, as in ModelBaffle.
-                double x = Math.Sqrt(sum[f]* sum[f] + b * b) + sum[f];
+                double x = Math.Sqrt(distances[f]* distances[f] + b * b) + distances[f];
                 double level2 = b/x;
                 int t = (int)Math.Round((x - b)/Constants.SoundSpeed* sampleRate, 0, MidpointRounding.ToEven);
-                impulse[t] += level2 / edges;
+                impulse[t] += level2 / rays;
             }
 
             return new Impulse { origin = 0, impulse = impulse }.Trim(0.00000001);
         }
 
 
-        public TransferFunction ModelBaffle(double[] F, int edges, double micDistance)
+        public TransferFunction ModelBaffle(double[] F, int rays, double micDistance)
         {
-            double[] sum = Distances(edges, Drivers[0]);
+            double[] distances = Distances(rays, Drivers[0]);
             
             Complex[] forComplex = new Complex[F.Length];
             // Each edge ray gets an equal share, so the edge terms together carry weight 1.
-            double level = 1.0 / edges;
+            double level = 1.0 / rays;
             for (int f = 0; f < F.Length; f++)
             {
                 Complex sc = new Complex(-2, 0);
                 
-                foreach (var s in sum)
+                foreach (var s in distances)
                 {
                     double b = micDistance;
                     double x = Math.Sqrt(s * s + b * b);
